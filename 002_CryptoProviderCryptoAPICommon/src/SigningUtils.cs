@@ -79,10 +79,9 @@ namespace CryptoProvider.CryptoAPI.Common
         /// <param name="cadesLevel">CADES-level.</param>
         public static string GetSignDate(SignerInfo signer, CadesLevel cadesLevel)
         {
-            // Below CAdES-T the signed signing-time attribute is shown; from CAdES-EPES upwards
-            // the timestamp time is used, and a missing timestamp token throws instead of falling
-            // back.
-            string dateTimeString = cadesLevel == CadesLevel.CadesBes ? GetSigningTime(signer) : GetTimeStampTime(signer);
+            // Below CAdES-T the signed signing-time attribute is shown; from CAdES-T upwards the
+            // signature carries a timestamp and its time is used.
+            string dateTimeString = cadesLevel < CadesLevel.CadesT ? GetSigningTime(signer) : GetTimeStampTime(signer);
             return string.IsNullOrEmpty(dateTimeString) ? Resources.UnknownDateTime : dateTimeString;
         }
 
