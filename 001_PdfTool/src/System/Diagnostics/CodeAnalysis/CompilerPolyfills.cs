@@ -39,4 +39,11 @@ namespace System.Runtime.CompilerServices
     internal sealed class RequiredMemberAttribute : Attribute
     {
     }
+
+    /// <summary>
+    /// Lets "init" accessors compile on .NET Standard 2.0; the compiler locates it by name.
+    /// </summary>
+    internal static class IsExternalInit
+    {
+    }
 }
