@@ -245,8 +245,6 @@ namespace iText.Kernel.Pdf
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         internal override Sharp.PdfItem ToSharp() => Inner;
-
-        public override string ToString() => "[" + string.Join(" ", this.Select(o => o?.ToString())) + "]";
     }
 
     public class PdfDictionary : PdfObject
@@ -299,8 +297,6 @@ namespace iText.Kernel.Pdf
         public int? GetAsInt(PdfName key) => GetAsNumber(key)?.IntValue();
 
         internal override Sharp.PdfItem ToSharp() => Inner;
-
-        public override string ToString() => "<<" + string.Join(" ", KeySet().Select(k => k + " " + Get(k))) + ">>";
     }
 
     /// <summary>A stream: its dictionary and its bytes, written uncompressed unless they came filtered.</summary>
