@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Ascon.Pilot.SDK;
 using PdfGraphicLayers.Models;
+using PdfGraphicLayers.Resources;
 using PdfGraphicLayers.Services;
 
 namespace PdfGraphicLayers

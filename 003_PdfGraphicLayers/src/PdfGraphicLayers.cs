@@ -13,6 +13,7 @@ using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using IDataObject = Ascon.Pilot.SDK.IDataObject;
 
 namespace PdfGraphicLayers
 {
@@ -222,7 +223,7 @@ namespace PdfGraphicLayers
                 var result = _injector.Inject(_modifier, obj, rules);
                 // Signed documents are not modified. Each one gets its own warning balloon
                 // instead, and it does not count toward the modified total.
-                if (result == InjectResult.Success)
+                if (result == InjectResult.Injected)
                 {
                     modifiedCount++;
                 }

@@ -20,7 +20,7 @@ namespace PdfGraphicLayers
 
             // При первом заполнении таблицы правил ширины колонок пересчитываются
             // отложенно, после завершения компоновки.
-            rulesGrid.Items.CollectionChanged += OnRulesGridItemsChanged;
+            ((INotifyCollectionChanged)rulesGrid.Items).CollectionChanged += OnRulesGridItemsChanged;
         }
 
         private void OnRulesGridItemsChanged(object sender, NotifyCollectionChangedEventArgs e)

@@ -15,9 +15,9 @@ namespace PdfGraphicLayers
         /// Matches the version by exact Created equality, and throws instead of returning null when
         /// the version or a PDF is absent.
         /// </summary>
-        public static IFile GetPdfFile(IDataObject document, DateTime? version)
+        public static IFile GetPdfFile(this IDataObject document, DateTime? version)
         {
-            var snapshot = document.AllFileSnapshots().FirstOrDefault(x => x.Created == version);
+            var snapshot = document.PreviousFileSnapshots.Prepend(document.ActualFileSnapshot).FirstOrDefault(x => x.Created == version);
             if (snapshot == null)
                 throw new InvalidOperationException(
                     $"Document {document.Id} version {version} not found");

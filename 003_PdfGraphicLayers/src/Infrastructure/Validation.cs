@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Controls;
 using System.Text.RegularExpressions;
+using PdfTool;
 
 namespace PdfGraphicLayers.Infrastructure
 {

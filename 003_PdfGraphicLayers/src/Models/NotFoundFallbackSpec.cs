@@ -1,5 +1,6 @@
 using System;
 using PdfGraphicLayers.Infrastructure;
+using PdfTool;
 
 namespace PdfGraphicLayers.Models
 {

@@ -1,4 +1,5 @@
 using System;
+using PdfTool;
 
 namespace PdfGraphicLayers.Models
 {

@@ -17,6 +17,7 @@ using PdfGraphicLayers.Models;
 using PdfGraphicLayers.Resources;
 using PdfGraphicLayers.Services;
 using PdfGraphicLayers.SettingsToolbar;
+using PdfTool;
 
 namespace PdfGraphicLayers.ViewModels
 {
