@@ -1,7 +1,7 @@
 // Stand-in for iText 7's byte sources and PdfTokenizer (iText.IO.Source): splits content bytes into PDF tokens.
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
+using System.Linq;
 
 namespace iText.IO.Source
 {
@@ -9,8 +9,6 @@ namespace iText.IO.Source
     {
         /// <summary>The byte at the position, or -1 past the end.</summary>
         int Get(long position);
-
-        long Length();
     }
 
     public sealed class RandomAccessSourceFactory
@@ -24,8 +22,6 @@ namespace iText.IO.Source
             public ArraySource(byte[] bytes) { _bytes = bytes; }
 
             public int Get(long position) => position < _bytes.Length ? _bytes[position] : -1;
-
-            public long Length() => _bytes.Length;
         }
     }
 
@@ -38,11 +34,14 @@ namespace iText.IO.Source
 
         public long GetPosition() => _position;
 
-        public void Seek(long position) => _position = position;
+        internal int Peek() => _source.Get(_position);
 
-        public int Read() => _source.Get(_position) is int b && b >= 0 ? Step(b) : -1;
-
-        private int Step(int b) { _position++; return b; }
+        public int Read()
+        {
+            int b = Peek();
+            if (b >= 0) _position++;
+            return b;
+        }
     }
 
     public class PdfTokenizer
@@ -52,24 +51,21 @@ namespace iText.IO.Source
         private readonly RandomAccessFileOrArray _file;
         private readonly List<byte> _bytes = new List<byte>();
         private TokenType _type;
-        private bool _hex;
 
         public PdfTokenizer(RandomAccessFileOrArray file) { _file = file; }
 
         public long GetPosition() => _file.GetPosition();
 
-        public void Seek(long position) => _file.Seek(position);
-
         public int Read() => _file.Read();
+
+        internal int Peek() => _file.Peek();
 
         public TokenType GetTokenType() => _type;
 
         /// <summary>The token's bytes: a string decoded from its escapes or hex digits, a name without its slash.</summary>
         public byte[] GetByteContent() => _bytes.ToArray();
 
-        public string GetStringValue() => Encoding.GetEncoding("ISO-8859-1").GetString(GetByteContent());
-
-        public bool IsHexString() => _hex;
+        public string GetStringValue() => new string(_bytes.Select(b => (char)b).ToArray());
 
         public static bool IsWhitespace(int b) => b == 0 || b == 9 || b == 10 || b == 12 || b == 13 || b == 32;
 
@@ -80,7 +76,6 @@ namespace iText.IO.Source
         public bool NextToken()
         {
             _bytes.Clear();
-            _hex = false;
             int c;
             do
             {
@@ -98,39 +93,30 @@ namespace iText.IO.Source
                 case '(': _type = TokenType.String; ReadLiteral(); return true;
                 case '>':
                     _type = TokenType.EndDic;
-                    if (Peek() == '>') _file.Read();
+                    if (_file.Peek() == '>') _file.Read();
                     return true;
                 case '<':
-                    if (Peek() == '<') { _file.Read(); _type = TokenType.StartDic; return true; }
+                    if (_file.Peek() == '<') { _file.Read(); _type = TokenType.StartDic; return true; }
                     _type = TokenType.String;
-                    _hex = true;
                     ReadHex();
                     return true;
             }
             _bytes.Add((byte)c);
-            while (Peek() is int n && n != -1 && !IsWhitespace(n) && !IsDelimiter(n)) _bytes.Add((byte)_file.Read());
+            while (_file.Peek() is int n && n != -1 && !IsWhitespace(n) && !IsDelimiter(n)) _bytes.Add((byte)_file.Read());
             _type = double.TryParse(GetStringValue(), NumberStyles.Float, CultureInfo.InvariantCulture, out _)
                 ? TokenType.Number : TokenType.Other;
             return true;
         }
 
-        private int Peek()
-        {
-            long at = _file.GetPosition();
-            int c = _file.Read();
-            _file.Seek(at);
-            return c;
-        }
-
         private void ReadName()
         {
-            while (Peek() is int n && n != -1 && !IsWhitespace(n) && !IsDelimiter(n))
+            while (_file.Peek() is int n && n != -1 && !IsWhitespace(n) && !IsDelimiter(n))
             {
                 int c = _file.Read();
-                if (c == '#' && HexValue(Peek()) >= 0)
+                if (c == '#' && HexValue(_file.Peek()) >= 0)
                 {
                     int hi = HexValue(_file.Read());
-                    int lo = HexValue(Peek());
+                    int lo = HexValue(_file.Peek());
                     c = lo >= 0 ? hi * 16 + HexValue(_file.Read()) : hi;
                 }
                 _bytes.Add((byte)c);
@@ -161,7 +147,7 @@ namespace iText.IO.Source
                 else if (c == '\r')
                 {
                     // An end of line in a string is read as a single line feed.
-                    if (Peek() == '\n') _file.Read();
+                    if (_file.Peek() == '\n') _file.Read();
                     c = '\n';
                 }
                 else if (c == '\\')
@@ -175,7 +161,7 @@ namespace iText.IO.Source
                         case 'b': c = '\b'; break;
                         case 'f': c = '\f'; break;
                         case '\r':
-                            if (Peek() == '\n') _file.Read();
+                            if (_file.Peek() == '\n') _file.Read();
                             continue;
                         case '\n': continue;
                         case -1: return;
@@ -183,7 +169,7 @@ namespace iText.IO.Source
                             if (c >= '0' && c <= '7')
                             {
                                 int v = c - '0';
-                                for (int i = 0; i < 2 && Peek() is int d && d >= '0' && d <= '7'; i++) v = v * 8 + _file.Read() - '0';
+                                for (int i = 0; i < 2 && _file.Peek() is int d && d >= '0' && d <= '7'; i++) v = v * 8 + _file.Read() - '0';
                                 c = v & 0xFF;
                             }
                             break;

@@ -31,24 +31,11 @@ namespace iText.Kernel.Font
 
         private const string MacRomanHigh = "ÄÅÇÉÑÖÜáàâäãåçéèêëíìîïñóòôöõúùûü†°¢£§•¶ß®©™´¨≠ÆØ∞±≤≥¥µ∂∑∏π∫ªºΩæø¿¡¬√ƒ≈∆«»… ÀÃÕŒœ–—“”‘’÷◊ÿŸ⁄€‹›ﬁﬂ‡·‚„‰ÂÊÁËÈÍÎÏÌÓÔÒÚÛÙıˆ˜¯˘˙˚¸˝˛ˇ";
 
-        // StandardEncoding's codes above 0x7E with their glyph names.
-        private const string StandardHigh = "A1 exclamdown A2 cent A3 sterling A4 fraction A5 yen A6 florin A7 section A8 currency "
-            + "A9 quotesingle AA quotedblleft AB guillemotleft AC guilsinglleft AD guilsinglright AE fi AF fl B1 endash B2 dagger "
-            + "B3 daggerdbl B4 periodcentered B6 paragraph B7 bullet B8 quotesinglbase B9 quotedblbase BA quotedblright "
-            + "BB guillemotright BC ellipsis BD perthousand BF questiondown C1 grave C2 acute C3 circumflex C4 tilde C5 macron "
-            + "C6 breve C7 dotaccent C8 dieresis CA ring CB cedilla CD hungarumlaut CE ogonek CF caron D0 emdash E1 AE "
-            + "E3 ordfeminine E8 Lslash E9 Oslash EA OE EB ordmasculine F1 ae F5 dotlessi F8 lslash F9 oslash FA oe FB germandbls";
-
-        // Names of StandardEncoding that WinAnsiEncoding lacks.
-        private const string ExtraNames = "fi FB01 fl FB02 fraction 2044 dotlessi 0131 Lslash 0141 lslash 0142 hungarumlaut 02DD "
-            + "ogonek 02DB caron 02C7 breve 02D8 dotaccent 02D9 ring 02DA";
-
         // Helvetica's advance widths for WinAnsiEncoding from code 32 on, in thousandths of the size.
         private const string HelveticaWidths = "278 278 355 556 556 889 667 191 333 333 389 584 278 333 278 278 556 556 556 556 556 556 556 556 556 556 278 278 584 584 584 556 1015 667 667 722 722 667 611 778 722 278 500 667 556 833 722 778 667 778 722 667 611 722 667 944 667 667 611 278 278 278 469 556 333 556 556 500 556 556 278 556 556 222 222 500 222 833 556 556 556 556 333 500 278 556 500 722 500 500 500 334 260 334 584 750 556 0 222 556 333 1000 556 556 333 1000 667 333 1000 0 611 0 0 222 222 333 333 350 556 1000 333 1000 500 333 944 0 500 667 278 333 556 556 556 556 260 556 333 737 370 556 584 333 737 552 400 549 333 333 333 576 537 333 333 333 365 556 834 834 834 611 667 667 667 667 667 667 1000 722 667 667 667 667 278 278 278 278 722 722 778 778 778 778 778 584 778 722 722 722 722 667 667 611 556 556 556 556 556 556 889 500 556 556 556 556 278 278 278 278 556 556 556 556 556 556 556 549 611 556 556 556 556 500 556 500";
 
         // Cyrillic letters in the order of their afii glyph names: afii10017 to afii10049, and afii10065 on for lower case.
-        private const string Cyrillic = "\u0410\u0411\u0412\u0413\u0414\u0415\u0401\u0416\u0417\u0418\u0419\u041A\u041B\u041C\u041D"
-            + "\u041E\u041F\u0420\u0421\u0422\u0423\u0424\u0425\u0426\u0427\u0428\u0429\u042A\u042B\u042C\u042D\u042E\u042F";
+        private const string Cyrillic = "АБВГДЕЁЖЗИЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯ";
 
         private static readonly string[] WinAnsiNameList = WinAnsiNames.Split(' ');
 
@@ -56,19 +43,15 @@ namespace iText.Kernel.Font
 
         private static readonly int[] Helvetica = HelveticaWidths.Split(' ').Select(int.Parse).ToArray();
 
-        /// <summary>The character of a code in a base encoding (StandardEncoding, WinAnsiEncoding, MacRomanEncoding); 0 if unused.</summary>
+        /// <summary>The character of a code in StandardEncoding, WinAnsiEncoding or MacRomanEncoding; 0 if unused.</summary>
         public static char Decode(string encoding, int code)
         {
             if (encoding == "MacRomanEncoding")
                 return code < 0x80 ? (char)code : MacRomanHigh[code - 0x80];
             if (encoding == "WinAnsiEncoding")
                 return code >= 0x80 && code < 0xA0 ? WinAnsiHigh[code - 0x80] : (char)code;
-            // StandardEncoding differs from ASCII in the two single quotes only.
-            if (code == 0x27) return '\u2019';
-            if (code == 0x60) return '\u2018';
-            if (code < 0x7F) return (char)code;
-            int at = StandardHigh.IndexOf(code.ToString("X2", CultureInfo.InvariantCulture) + " ", StringComparison.Ordinal);
-            return at < 0 ? '\0' : ByName(StandardHigh.Substring(at + 3).Split(' ')[0]);
+            // StandardEncoding's ASCII part differs in the two single quotes; its rarer codes above it are not kept here.
+            return code == 0x27 ? '\u2019' : code == 0x60 ? '\u2018' : code < 0x7F ? (char)code : '\0';
         }
 
         /// <summary>The character a glyph name stands for: a known name, uniXXXX, uXXXX or an afii Cyrillic name; 0 if unknown.</summary>
@@ -98,8 +81,6 @@ namespace iText.Kernel.Font
             var names = new Dictionary<string, char>();
             for (int i = WinAnsiNameList.Length - 1; i >= 0; i--)
                 if (WinAnsiNameList[i] != "-") names[WinAnsiNameList[i]] = Decode("WinAnsiEncoding", i + 32);
-            string[] extra = ExtraNames.Split(' ');
-            for (int i = 0; i < extra.Length; i += 2) names[extra[i]] = (char)int.Parse(extra[i + 1], NumberStyles.HexNumber);
             return names;
         }
     }

@@ -52,14 +52,12 @@ namespace iText.Kernel.Font
 
     /// <summary>
     /// A font of a document: simple fonts (Type1, TrueType) with their widths, base encoding and Differences, and Type0
-    /// fonts with Identity or embedded CMaps and W/DW; ToUnicode where present.
+    /// Identity-H fonts with W/DW; ToUnicode where present.
     /// </summary>
     internal sealed class DocumentFont : PdfFont
     {
         private readonly Dictionary<int, double> _widths = new Dictionary<int, double>();
         private readonly Dictionary<int, string> _text = new Dictionary<int, string>();
-        private readonly List<(int Length, long Low, long High)> _codespace = new List<(int, long, long)>();
-        private readonly Dictionary<long, int> _cids = new Dictionary<long, int>();
         private readonly bool _composite, _standard;
         private readonly double _defaultWidth, _ascent = 718, _descent = -207;
 
@@ -73,11 +71,12 @@ namespace iText.Kernel.Font
                 _composite = true;
                 metrics = dict.GetAsArray(PdfName.DescendantFonts)?.GetAsDictionary(0)
                     ?? throw new NotSupportedException("A Type0 font without a descendant font.");
-                ReadEncodingCMap(dict.Get(PdfName.Encoding));
+                string encoding = dict.GetAsName(PdfName.Encoding)?.GetValue();
+                if (encoding != "Identity-H" && encoding != "Identity-V") throw new NotSupportedException("CMap " + encoding + " is not read.");
                 _defaultWidth = metrics.GetAsNumber(PdfName.DW)?.GetValue() ?? 1000;
                 ReadW(metrics.GetAsArray(PdfName.W));
             }
-            else if (subtype == "Type1" || subtype == "TrueType" || subtype == "MMType1")
+            else if (subtype == "Type1" || subtype == "TrueType")
             {
                 ReadSimpleEncoding(dict.Get(PdfName.Encoding), baseFont);
                 PdfArray widths = dict.GetAsArray(PdfName.Widths);
@@ -111,35 +110,19 @@ namespace iText.Kernel.Font
                 foreach (var c in base.Codes(bytes)) yield return c;
                 yield break;
             }
-            for (int i = 0; i < bytes.Length;)
-            {
-                // The shortest byte sequence inside a codespace range is the code; two bytes when none fits.
-                int length = 0;
-                long value = 0;
-                for (int n = 1; n <= 4 && i + n <= bytes.Length && length == 0; n++)
-                {
-                    value = (value << 8) | bytes[i + n - 1];
-                    if (_codespace.Any(r => r.Length == n && value >= r.Low && value <= r.High)) length = n;
-                }
-                if (length == 0) length = Math.Min(2, bytes.Length - i);
-                long code = 0;
-                for (int k = 0; k < length; k++) code = (code << 8) | bytes[i + k];
-                yield return ((int)code, i, length);
-                i += length;
-            }
+            // Identity codes are two bytes, a last odd byte alone.
+            for (int i = 0; i < bytes.Length; i += 2)
+                yield return (i + 1 < bytes.Length ? (bytes[i] << 8) | bytes[i + 1] : bytes[i], i, Math.Min(2, bytes.Length - i));
         }
 
         internal override double CodeWidth(int code)
         {
-            int key = _composite ? Cid(code) : code;
-            if (_widths.TryGetValue(key, out double w)) return w;
+            if (_widths.TryGetValue(code, out double w)) return w;
             if (_standard && _text.TryGetValue(code, out string s) && s.Length > 0) return FontTables.HelveticaWidth(s[0]);
             return _defaultWidth;
         }
 
         internal override string CodeText(int code) => _text.TryGetValue(code, out string s) ? s : string.Empty;
-
-        private int Cid(int code) => _cids.Count == 0 ? code : _cids.TryGetValue(code, out int cid) ? cid : 0;
 
         private void ReadSimpleEncoding(PdfObject encoding, string baseFont)
         {
@@ -166,66 +149,34 @@ namespace iText.Kernel.Font
             }
         }
 
-        private void ReadEncodingCMap(PdfObject encoding)
-        {
-            string name = (encoding as PdfName)?.GetValue();
-            if (name == "Identity-H" || name == "Identity-V")
-            {
-                _codespace.Add((2, 0, 0xFFFF));
-                return;
-            }
-            if (!(encoding is PdfStream cmap)) throw new NotSupportedException("CMap " + name + " is not read.");
-            ReadCMap(cmap.GetBytes(), (code, value, index) => _cids[code] = ((value as PdfNumber)?.IntValue() ?? 0) + index);
-        }
-
+        /// <summary>The bfchar and bfrange sections of a ToUnicode CMap.</summary>
         private void ReadToUnicode(byte[] cmap)
         {
-            ReadCMap(cmap, (code, value, index) =>
-            {
-                byte[] b = (value as PdfString)?.GetValueBytes();
-                if (b == null || b.Length < 2) return;
-                // A range adds its offset to the last UTF-16 unit of the start value.
-                b = (byte[])b.Clone();
-                int last = ((b[b.Length - 2] << 8) | b[b.Length - 1]) + index;
-                b[b.Length - 2] = (byte)(last >> 8);
-                b[b.Length - 1] = (byte)last;
-                _text[(int)code] = Encoding.BigEndianUnicode.GetString(b);
-            });
-        }
-
-        /// <summary>
-        /// Reads codespace ranges into the codespace and hands each mapped code of the char and range sections to the
-        /// action with its value and its offset in the range.
-        /// </summary>
-        private void ReadCMap(byte[] bytes, Action<long, PdfObject, int> map)
-        {
-            var tokens = new PdfTokenizer(new RandomAccessFileOrArray(new RandomAccessSourceFactory().CreateSource(bytes)));
-            var parser = new Pdf.Canvas.Parser.Util.PdfCanvasParser(tokens, null);
+            var parser = new Pdf.Canvas.Parser.Util.PdfCanvasParser(
+                new PdfTokenizer(new RandomAccessFileOrArray(new RandomAccessSourceFactory().CreateSource(cmap))), null);
             var operands = new List<PdfObject>();
-            string section = null;
-            bool ownCodespace = _composite && _codespace.Count == 0;
+            // The parser stops at each keyword, so a section's entries arrive as the operands of its end keyword.
             while (parser.Parse(operands).Count > 0)
             {
                 string op = operands[operands.Count - 1].ToString();
-                if (op.StartsWith("begin", StringComparison.Ordinal)) section = op.Substring(5);
-                // The parser stops at each keyword, so a section's entries arrive as the operands of its end keyword.
-                if (section == null || op != "end" + section) continue;
-                int step = section.EndsWith("range", StringComparison.Ordinal) ? 3 : 2;
-                for (int i = 0; i + step <= operands.Count - 1; i += step)
+                int step = op == "endbfchar" ? 2 : op == "endbfrange" ? 3 : 0;
+                for (int i = 0; step > 0 && i + step < operands.Count; i += step)
                 {
-                    byte[] lo = (operands[i] as PdfString)?.GetValueBytes();
-                    if (lo == null) continue;
-                    long low = Number(lo), high = step == 3 ? Number((operands[i + 1] as PdfString)?.GetValueBytes() ?? lo) : low;
+                    long low = Number(operands[i]), high = Number(operands[i + step - 2]);
                     PdfObject value = operands[i + step - 1];
-                    if (section == "codespacerange")
+                    for (long code = low; code >= 0 && code <= high && code - low < 0x10000; code++)
                     {
-                        if (ownCodespace) _codespace.Add((lo.Length, low, high));
-                        continue;
+                        // A range's single target counts up in its last UTF-16 unit; an array holds one target a code.
+                        int offset = (int)(code - low);
+                        byte[] b = (value as PdfString ?? (value as PdfArray)?.Skip(offset).FirstOrDefault() as PdfString)?.GetValueBytes();
+                        if (b == null || b.Length < 2) continue;
+                        b = (byte[])b.Clone();
+                        int last = ((b[b.Length - 2] << 8) | b[b.Length - 1]) + (value is PdfArray ? 0 : offset);
+                        b[b.Length - 2] = (byte)(last >> 8);
+                        b[b.Length - 1] = (byte)last;
+                        _text[(int)code] = Encoding.BigEndianUnicode.GetString(b);
                     }
-                    for (long code = low; code <= high && code - low < 0x10000; code++)
-                        map(code, value is PdfArray each ? (code - low < each.Size() ? each.Get((int)(code - low)) : null) : value, value is PdfArray ? 0 : (int)(code - low));
                 }
-                section = null;
             }
         }
 
@@ -250,6 +201,6 @@ namespace iText.Kernel.Font
             }
         }
 
-        private static long Number(byte[] bytes) => bytes.Aggregate(0L, (v, b) => (v << 8) | b);
+        private static long Number(PdfObject code) => (code as PdfString)?.GetValueBytes().Aggregate(0L, (v, b) => (v << 8) | b) ?? -1;
     }
 }

@@ -98,17 +98,7 @@ namespace iText.Kernel.Pdf
 
         public PdfPage SetModified() => this;
 
-        /// <summary>The page's resources, made empty when it has none.</summary>
-        public PdfResources GetResources()
-        {
-            PdfDictionary resources = _dict.GetAsDictionary(PdfName.Resources);
-            if (resources == null)
-            {
-                resources = new PdfDictionary();
-                _dict.Put(PdfName.Resources, resources);
-            }
-            return new PdfResources(resources);
-        }
+        public PdfResources GetResources() => new PdfResources(_dict.GetOrPutDictionary(PdfName.Resources));
 
         /// <summary>The decoded content streams joined with a newline between them.</summary>
         public byte[] GetContentBytes()
@@ -127,12 +117,8 @@ namespace iText.Kernel.Pdf
 
         public PdfStream NewContentStreamAfter() => NewContentStream(false);
 
-        public Rectangle GetMediaBox() => (_dict.GetAsArray(PdfName.MediaBox) ?? new PdfArray(new[] { 0.0, 0, 595, 842 })).ToRectangle();
-
-        public Rectangle GetPageSize() => GetMediaBox();
-
         /// <summary>The crop box, or the media box when there is none.</summary>
-        public Rectangle GetCropBox() => _dict.GetAsArray(PdfName.CropBox)?.ToRectangle() ?? GetMediaBox();
+        public Rectangle GetCropBox() => (_dict.GetAsArray(PdfName.CropBox) ?? _dict.GetAsArray(PdfName.MediaBox)).ToRectangle();
 
         public int GetRotation() => (((_dict.GetAsInt(PdfName.Rotate) ?? 0) % 360) + 360) % 360;
 
@@ -151,9 +137,6 @@ namespace iText.Kernel.Pdf
             return this;
         }
 
-        public IList<PdfAnnotation> GetAnnotations() =>
-            (_dict.GetAsArray(PdfName.Annots) ?? new PdfArray()).OfType<PdfDictionary>().Select(d => new PdfAnnotation(d)).ToList();
-
         private List<PdfStream> ContentStreams()
         {
             PdfObject contents = _dict.Get(PdfName.Contents);
@@ -166,9 +149,9 @@ namespace iText.Kernel.Pdf
             var stream = new PdfStream();
             stream.MakeIndirect(_document);
             var list = new PdfArray();
+            if (before) list.Add(stream);
             foreach (PdfStream s in ContentStreams()) list.Add(s);
-            if (before) list.Add(0, stream);
-            else list.Add(stream);
+            if (!before) list.Add(stream);
             _dict.Put(PdfName.Contents, list);
             return stream;
         }
@@ -181,26 +164,15 @@ namespace iText.Kernel.Pdf
 
         public PdfResources(PdfDictionary dict) { _dict = dict; }
 
-        public PdfResources() : this(new PdfDictionary()) { }
-
-        public PdfDictionary GetPdfObject() => _dict;
-
         /// <summary>The sub-dictionary of one kind, such as /Font or /XObject.</summary>
         public PdfDictionary GetResource(PdfName kind) => _dict.GetAsDictionary(kind);
-
-        public PdfObject GetResourceObject(PdfName kind, PdfName name) => GetResource(kind)?.Get(name);
 
         public PdfName AddForm(Xobject.PdfFormXObject form) => AddResource(form.GetPdfObject(), PdfName.XObject, "Fm");
 
         /// <summary>The name the object already has in this kind, or a new one.</summary>
         internal PdfName AddResource(PdfObject value, PdfName kind, string prefix)
         {
-            PdfDictionary group = GetResource(kind);
-            if (group == null)
-            {
-                group = new PdfDictionary();
-                _dict.Put(kind, group);
-            }
+            PdfDictionary group = _dict.GetOrPutDictionary(kind);
             foreach (PdfName key in group.KeySet())
                 if (ReferenceEquals(group.Get(key), value)) return key;
             int n = 1;

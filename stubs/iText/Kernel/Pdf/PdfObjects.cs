@@ -12,56 +12,29 @@ namespace iText.Kernel.Pdf
 {
     public abstract class PdfObject
     {
-        /// <summary>The PDFsharp object this one shows, for dictionaries, arrays and streams.</summary>
-        internal virtual Sharp.PdfItem ToSharp() => throw new NotSupportedException();
-
-        public PdfIndirectReference GetIndirectReference()
-        {
-            return ToSharpObject()?.Reference is Sharp.Advanced.PdfReference r ? new PdfIndirectReference(r) : null;
-        }
-
-        public bool IsIndirect() => GetIndirectReference() != null;
+        internal abstract Sharp.PdfItem ToSharp();
 
         /// <summary>Adds the object to the document's cross-reference table, with the streams it holds directly.</summary>
         public PdfObject MakeIndirect(PdfDocument document)
         {
-            Sharp.PdfObject own = ToSharpObject() ?? throw new InvalidOperationException("Only dictionaries, arrays and streams can be indirect.");
-            PdfBridge.Attach(document.SharpDoc, own, true);
+            PdfBridge.Attach(document.SharpDoc, (Sharp.PdfObject)ToSharp(), true);
             return this;
         }
 
-        public PdfObject SetModified() => this;
-
-        internal Sharp.PdfObject ToSharpObject() => (this as PdfDictionary)?.Inner ?? (Sharp.PdfObject)(this as PdfArray)?.Inner;
+        public bool IsIndirect() => (ToSharp() as Sharp.PdfObject)?.Reference != null;
     }
 
-    public sealed class PdfIndirectReference
-    {
-        internal readonly Sharp.Advanced.PdfReference Sharp;
-
-        internal PdfIndirectReference(Sharp.Advanced.PdfReference reference) { Sharp = reference; }
-
-        public int GetObjNumber() => Sharp.ObjectNumber;
-
-        public PdfObject GetRefersTo() => PdfBridge.Wrap(Sharp.Value);
-
-        public override bool Equals(object obj) => obj is PdfIndirectReference r && ReferenceEquals(r.Sharp.Value, Sharp.Value);
-
-        public override int GetHashCode() => RuntimeHelpers.GetHashCode(Sharp.Value);
-    }
-
-    public sealed class PdfName : PdfObject, IComparable<PdfName>
+    public sealed class PdfName : PdfObject
     {
         public static readonly PdfName Annots = new PdfName("Annots"), AP = new PdfName("AP"), BaseFont = new PdfName("BaseFont"),
             BBox = new PdfName("BBox"), Contents = new PdfName("Contents"), CropBox = new PdfName("CropBox"),
             DescendantFonts = new PdfName("DescendantFonts"), Differences = new PdfName("Differences"), DW = new PdfName("DW"),
             Encoding = new PdfName("Encoding"), ExtGState = new PdfName("ExtGState"), F = new PdfName("F"), Filter = new PdfName("Filter"),
             FirstChar = new PdfName("FirstChar"), Font = new PdfName("Font"), FontDescriptor = new PdfName("FontDescriptor"),
-            Form = new PdfName("Form"), Image = new PdfName("Image"), Length = new PdfName("Length"), Matrix = new PdfName("Matrix"),
-            MediaBox = new PdfName("MediaBox"), N = new PdfName("N"), NM = new PdfName("NM"), P = new PdfName("P"),
-            Rect = new PdfName("Rect"), Resources = new PdfName("Resources"), Rotate = new PdfName("Rotate"),
-            Subtype = new PdfName("Subtype"), ToUnicode = new PdfName("ToUnicode"), Type = new PdfName("Type"), W = new PdfName("W"),
-            Widths = new PdfName("Widths"), XObject = new PdfName("XObject");
+            Form = new PdfName("Form"), Matrix = new PdfName("Matrix"), MediaBox = new PdfName("MediaBox"), N = new PdfName("N"),
+            NM = new PdfName("NM"), P = new PdfName("P"), Rect = new PdfName("Rect"), Resources = new PdfName("Resources"),
+            Rotate = new PdfName("Rotate"), Subtype = new PdfName("Subtype"), ToUnicode = new PdfName("ToUnicode"),
+            Type = new PdfName("Type"), W = new PdfName("W"), Widths = new PdfName("Widths"), XObject = new PdfName("XObject");
 
         private readonly string _value;
 
@@ -72,8 +45,6 @@ namespace iText.Kernel.Pdf
         public override bool Equals(object obj) => obj is PdfName n && n._value == _value;
 
         public override int GetHashCode() => _value.GetHashCode();
-
-        public int CompareTo(PdfName other) => string.CompareOrdinal(_value, other._value);
 
         public override string ToString() => "/" + _value;
 
@@ -91,14 +62,9 @@ namespace iText.Kernel.Pdf
 
         public double GetValue() => _value;
 
-        public double DoubleValue() => _value;
-
         public float FloatValue() => (float)_value;
 
         public int IntValue() => (int)_value;
-
-        public override string ToString() =>
-            _isInt ? ((long)_value).ToString(CultureInfo.InvariantCulture) : _value.ToString("0.######", CultureInfo.InvariantCulture);
 
         internal override Sharp.PdfItem ToSharp() => _isInt ? new Sharp.PdfInteger((int)_value) : (Sharp.PdfItem)new Sharp.PdfReal(_value);
     }
@@ -109,18 +75,12 @@ namespace iText.Kernel.Pdf
 
         public PdfBoolean(bool value) { _value = value; }
 
-        public bool GetValue() => _value;
-
-        public override string ToString() => _value ? "true" : "false";
-
         internal override Sharp.PdfItem ToSharp() => new Sharp.PdfBoolean(_value);
     }
 
     public sealed class PdfNull : PdfObject
     {
         public static readonly PdfNull PDF_NULL = new PdfNull();
-
-        public override string ToString() => "null";
 
         internal override Sharp.PdfItem ToSharp() => Sharp.PdfNull.Value;
     }
@@ -137,39 +97,28 @@ namespace iText.Kernel.Pdf
         internal override Sharp.PdfItem ToSharp() => new Sharp.PdfLiteral(_value);
     }
 
-    /// <summary>A string as its bytes; text strings are decoded from UTF-16BE with a byte order mark or PDFDocEncoding.</summary>
+    /// <summary>A string as its bytes; as text it is UTF-16BE after a byte order mark, else one char a byte.</summary>
     public sealed class PdfString : PdfObject
     {
         private readonly byte[] _bytes;
-        private bool _hex;
 
         public PdfString(byte[] bytes) { _bytes = bytes; }
 
         public PdfString(string value) : this(value, null) { }
 
-        /// <summary>"UnicodeBig" writes UTF-16BE with a byte order mark; otherwise each char is one byte.</summary>
+        /// <summary>"UnicodeBig" writes UTF-16BE with a byte order mark, as does a text beyond Latin-1.</summary>
         public PdfString(string value, string encoding)
         {
-            bool unicode = encoding == "UnicodeBig" || (encoding == null && value.Any(c => c > 0xFF));
-            _bytes = unicode ? new byte[] { 0xFE, 0xFF }.Concat(Encoding.BigEndianUnicode.GetBytes(value)).ToArray()
-                             : value.Select(c => (byte)c).ToArray();
+            _bytes = encoding == "UnicodeBig" || value.Any(c => c > 0xFF)
+                ? new byte[] { 0xFE, 0xFF }.Concat(System.Text.Encoding.BigEndianUnicode.GetBytes(value)).ToArray()
+                : value.Select(c => (byte)c).ToArray();
         }
 
         public byte[] GetValueBytes() => _bytes;
 
-        public string GetValue() => ToUnicodeString();
-
-        public bool IsHexWriting() => _hex;
-
-        public PdfString SetHexWriting(bool hex) { _hex = hex; return this; }
-
-        public string ToUnicodeString()
-        {
-            if (_bytes.Length >= 2 && _bytes[0] == 0xFE && _bytes[1] == 0xFF)
-                return Encoding.BigEndianUnicode.GetString(_bytes, 2, _bytes.Length - 2);
-            // Bytes below 0x80 and the Latin-1 range agree with PDFDocEncoding for the names this project writes.
-            return new string(_bytes.Select(b => (char)b).ToArray());
-        }
+        public string ToUnicodeString() => _bytes.Length >= 2 && _bytes[0] == 0xFE && _bytes[1] == 0xFF
+            ? System.Text.Encoding.BigEndianUnicode.GetString(_bytes, 2, _bytes.Length - 2)
+            : new string(_bytes.Select(b => (char)b).ToArray());
 
         public override string ToString() => ToUnicodeString();
 
@@ -185,62 +134,37 @@ namespace iText.Kernel.Pdf
 
         public PdfArray() : this(new Sharp.PdfArray()) { }
 
-        public PdfArray(IEnumerable<double> values) : this()
-        {
-            foreach (double v in values) Add(new PdfNumber(v));
-        }
-
-        public PdfArray(IEnumerable<float> values) : this(values.Select(v => (double)v)) { }
+        public PdfArray(IEnumerable<double> values) : this(values.Select(v => (PdfObject)new PdfNumber(v))) { }
 
         public PdfArray(IEnumerable<PdfObject> values) : this()
         {
             foreach (PdfObject v in values) Add(v);
         }
 
-        public int Size() => Inner.Elements.Count;
+        /// <summary>[left bottom right top].</summary>
+        internal PdfArray(Geom.Rectangle r) : this(new double[] { r.GetX(), r.GetY(), r.GetX() + r.GetWidth(), r.GetY() + r.GetHeight() }) { }
 
-        public bool IsEmpty() => Size() == 0;
+        public int Size() => Inner.Elements.Count;
 
         /// <summary>The element with indirect references followed.</summary>
         public PdfObject Get(int index) => PdfBridge.Wrap(Inner.Elements[index]);
 
-        public void Add(PdfObject value) => Inner.Elements.Add(PdfBridge.ToItem(value, Inner.Owner));
-
-        public void Add(int index, PdfObject value) => Inner.Elements.Insert(index, PdfBridge.ToItem(value, Inner.Owner));
-
-        public PdfObject Set(int index, PdfObject value)
-        {
-            Inner.Elements[index] = PdfBridge.ToItem(value, Inner.Owner);
-            return value;
-        }
-
-        public void Remove(int index) => Inner.Elements.RemoveAt(index);
+        public void Add(PdfObject value) => Inner.Elements.Add(PdfBridge.ToItem(value, Inner));
 
         public PdfDictionary GetAsDictionary(int index) => Get(index) as PdfDictionary;
 
-        public PdfArray GetAsArray(int index) => Get(index) as PdfArray;
-
-        public PdfStream GetAsStream(int index) => Get(index) as PdfStream;
-
         public PdfNumber GetAsNumber(int index) => Get(index) as PdfNumber;
-
-        public PdfName GetAsName(int index) => Get(index) as PdfName;
-
-        public PdfString GetAsString(int index) => Get(index) as PdfString;
 
         public float[] ToFloatArray() => this.Select(o => (o as PdfNumber)?.FloatValue() ?? 0f).ToArray();
 
-        public iText.Kernel.Geom.Rectangle ToRectangle()
+        public Geom.Rectangle ToRectangle()
         {
             float[] v = ToFloatArray();
-            float llx = Math.Min(v[0], v[2]), lly = Math.Min(v[1], v[3]);
-            return new iText.Kernel.Geom.Rectangle(llx, lly, Math.Max(v[0], v[2]) - llx, Math.Max(v[1], v[3]) - lly);
+            float left = Math.Min(v[0], v[2]), bottom = Math.Min(v[1], v[3]);
+            return new Geom.Rectangle(left, bottom, Math.Max(v[0], v[2]) - left, Math.Max(v[1], v[3]) - bottom);
         }
 
-        public IEnumerator<PdfObject> GetEnumerator()
-        {
-            for (int i = 0; i < Size(); i++) yield return Get(i);
-        }
+        public IEnumerator<PdfObject> GetEnumerator() => Enumerable.Range(0, Size()).Select(Get).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -255,28 +179,18 @@ namespace iText.Kernel.Pdf
 
         public PdfDictionary() : this(new Sharp.PdfDictionary()) { }
 
-        public int Size() => Inner.Elements.Count;
-
-        public bool ContainsKey(PdfName key) => Inner.Elements.ContainsKey("/" + key.GetValue());
+        public bool ContainsKey(PdfName key) => Inner.Elements.ContainsKey(key.ToString());
 
         /// <summary>The value with indirect references followed; null when absent.</summary>
-        public PdfObject Get(PdfName key) =>
-            Inner.Elements.TryGetValue("/" + key.GetValue(), out Sharp.PdfItem item) ? PdfBridge.Wrap(item) : null;
+        public PdfObject Get(PdfName key) => Inner.Elements.TryGetValue(key.ToString(), out Sharp.PdfItem item) ? PdfBridge.Wrap(item) : null;
 
         public PdfDictionary Put(PdfName key, PdfObject value)
         {
-            Inner.Elements["/" + key.GetValue()] = PdfBridge.ToItem(value, Inner.Owner);
+            Inner.Elements[key.ToString()] = PdfBridge.ToItem(value, Inner);
             return this;
         }
 
-        public PdfObject Remove(PdfName key)
-        {
-            PdfObject old = Get(key);
-            Inner.Elements.Remove("/" + key.GetValue());
-            return old;
-        }
-
-        public ICollection<PdfName> KeySet() => Inner.Elements.Keys.Select(k => new PdfName(k.TrimStart('/'))).ToList();
+        public ICollection<PdfName> KeySet() => Inner.Elements.Keys.Select(k => new PdfName(k.Substring(1))).ToList();
 
         public PdfDictionary GetAsDictionary(PdfName key) => Get(key) as PdfDictionary;
 
@@ -290,42 +204,36 @@ namespace iText.Kernel.Pdf
 
         public PdfString GetAsString(PdfName key) => Get(key) as PdfString;
 
-        public PdfBoolean GetAsBool(PdfName key) => Get(key) as PdfBoolean;
-
-        public float? GetAsFloat(PdfName key) => GetAsNumber(key)?.FloatValue();
-
         public int? GetAsInt(PdfName key) => GetAsNumber(key)?.IntValue();
+
+        /// <summary>The dictionary under the key, put there empty when absent.</summary>
+        internal PdfDictionary GetOrPutDictionary(PdfName key)
+        {
+            if (!(Get(key) is PdfDictionary d)) Put(key, d = new PdfDictionary());
+            return d;
+        }
 
         internal override Sharp.PdfItem ToSharp() => Inner;
     }
 
-    /// <summary>A stream: its dictionary and its bytes, written uncompressed unless they came filtered.</summary>
+    /// <summary>A stream: its dictionary and its bytes; bytes written to it are stored unfiltered.</summary>
     public class PdfStream : PdfDictionary
     {
         private PdfOutputStream _output;
 
         internal PdfStream(Sharp.PdfDictionary inner) : base(inner) { }
 
-        public PdfStream() : this(new byte[0]) { }
+        public PdfStream(byte[] bytes = null) : base(new Sharp.PdfDictionary()) => Inner.CreateStream(bytes ?? new byte[0]);
 
-        public PdfStream(byte[] bytes) : base(new Sharp.PdfDictionary())
-        {
-            Inner.CreateStream(bytes);
-        }
-
-        /// <summary>The decoded bytes.</summary>
+        /// <summary>The decoded bytes; image filters such as DCTDecode are left encoded.</summary>
         public byte[] GetBytes()
         {
             Flush();
-            Sharp.PdfDictionary.PdfStream s = Inner.Stream;
-            if (s == null) return new byte[0];
-            // Image filters such as DCTDecode stay encoded, as a decoder of them is not needed here.
-            return s.UnfilteredValue;
+            return Inner.Stream?.UnfilteredValue ?? new byte[0];
         }
 
         public void SetData(byte[] bytes)
         {
-            _output = null;
             Inner.Elements.Remove("/Filter");
             Inner.Elements.Remove("/DecodeParms");
             if (Inner.Stream == null) Inner.CreateStream(bytes);
@@ -333,25 +241,22 @@ namespace iText.Kernel.Pdf
             Inner.Elements.SetInteger("/Length", bytes.Length);
         }
 
-        /// <summary>Appends to the decoded bytes; what is written reaches the file when the document closes.</summary>
+        /// <summary>Appends to the decoded bytes; they reach PDFsharp's stream when read or when the document is saved.</summary>
         public PdfOutputStream GetOutputStream()
         {
             if (_output == null)
             {
+                byte[] old = GetBytes();
                 _output = new PdfOutputStream(this);
-                _output.Write(GetBytes());
-                PdfBridge.Pending(this, true);
+                _output.Write(old, 0, old.Length);
             }
             return _output;
         }
 
         internal void Flush()
         {
-            if (_output == null) return;
-            PdfOutputStream o = _output;
-            SetData(o.ToArray());
-            _output = o;
-            PdfBridge.Pending(this, false);
+            if (_output == null || !PdfBridge.Pending(this, false)) return;
+            SetData(_output.ToArray());
         }
     }
 
@@ -362,8 +267,6 @@ namespace iText.Kernel.Pdf
 
         internal PdfOutputStream(PdfStream owner) { _owner = owner; }
 
-        public void Write(byte[] bytes) => Write(bytes, 0, bytes.Length);
-
         public override void Write(byte[] buffer, int offset, int count)
         {
             base.Write(buffer, offset, count);
@@ -372,7 +275,8 @@ namespace iText.Kernel.Pdf
 
         public PdfOutputStream WriteString(string text)
         {
-            Write(Encoding.GetEncoding("ISO-8859-1").GetBytes(text));
+            byte[] bytes = text.Select(c => (byte)c).ToArray();
+            Write(bytes, 0, bytes.Length);
             return this;
         }
     }
@@ -381,6 +285,8 @@ namespace iText.Kernel.Pdf
     internal static class PdfBridge
     {
         private static readonly ConditionalWeakTable<Sharp.PdfItem, PdfObject> Wrappers = new ConditionalWeakTable<Sharp.PdfItem, PdfObject>();
+        // PDFsharp only knows the document of indirect objects; direct ones given to a document are noted here.
+        private static readonly ConditionalWeakTable<Sharp.PdfObject, Sharp.PdfDocument> Owners = new ConditionalWeakTable<Sharp.PdfObject, Sharp.PdfDocument>();
         private static readonly HashSet<PdfStream> Unflushed = new HashSet<PdfStream>();
 
         internal static void Remember(Sharp.PdfItem item, PdfObject wrapper)
@@ -389,16 +295,13 @@ namespace iText.Kernel.Pdf
             Wrappers.Add(item, wrapper);
         }
 
-        internal static void Pending(PdfStream stream, bool pending)
+        /// <summary>Marks a stream as written to, or clears the mark and tells whether it was set.</summary>
+        internal static bool Pending(PdfStream stream, bool pending)
         {
-            lock (Unflushed)
-            {
-                if (pending) Unflushed.Add(stream);
-                else Unflushed.Remove(stream);
-            }
+            lock (Unflushed) return pending ? Unflushed.Add(stream) : Unflushed.Remove(stream);
         }
 
-        /// <summary>Writes the bytes of every stream written to into PDFsharp's objects, before a save.</summary>
+        /// <summary>Stores the bytes written to streams into PDFsharp's objects, before a save.</summary>
         internal static void FlushAll()
         {
             PdfStream[] all;
@@ -412,88 +315,55 @@ namespace iText.Kernel.Pdf
             switch (item)
             {
                 case null: return null;
-                case Sharp.PdfNull _: return PdfNull.PDF_NULL;
                 case Sharp.PdfName n: return new PdfName(n.Value.Substring(1));
-                case Sharp.PdfNameObject n: return new PdfName(n.Value.Substring(1));
                 case Sharp.PdfString s: return new PdfString(StringBytes(s.Value, s.Encoding));
-                case Sharp.PdfStringObject s: return new PdfString(StringBytes(s.Value, s.Encoding));
                 case Sharp.PdfInteger i: return new PdfNumber(i.Value);
                 case Sharp.PdfIntegerObject i: return new PdfNumber(i.Value);
-                case Sharp.PdfLongInteger l: return new PdfNumber((double)l.Value);
                 case Sharp.PdfReal r: return new PdfNumber(r.Value);
-                case Sharp.PdfRealObject r: return new PdfNumber(r.Value);
                 case Sharp.PdfBoolean b: return new PdfBoolean(b.Value);
-                case Sharp.PdfBooleanObject b: return new PdfBoolean(b.Value);
                 case Sharp.PdfLiteral l: return new PdfLiteral(l.Value);
                 case Sharp.PdfRectangle r: return new PdfArray(new[] { r.X1, r.Y1, r.X2, r.Y2 });
-            }
-            if (Wrappers.TryGetValue(item, out PdfObject known)) return known;
-            switch (item)
-            {
-                case Sharp.PdfDictionary d: return d.Stream != null ? new PdfStream(d) : new PdfDictionary(d);
-                case Sharp.PdfArray a: return new PdfArray(a);
-                default: return new PdfLiteral(item.ToString());
+                case Sharp.PdfDictionary d: return Wrappers.TryGetValue(d, out PdfObject w) ? w : d.Stream != null ? new PdfStream(d) : new PdfDictionary(d);
+                case Sharp.PdfArray a: return Wrappers.TryGetValue(a, out PdfObject aw) ? aw : new PdfArray(a);
+                default: return PdfNull.PDF_NULL;
             }
         }
 
-        /// <summary>What a container holds for the value: its reference when it is indirect, else the value itself.</summary>
-        internal static Sharp.PdfItem ToItem(PdfObject value, Sharp.PdfDocument owner)
+        /// <summary>What the container holds for the value: its reference when it is indirect, else the value itself.</summary>
+        internal static Sharp.PdfItem ToItem(PdfObject value, Sharp.PdfObject container)
         {
-            if (value == null) return Sharp.PdfNull.Value;
-            Sharp.PdfItem item = value.ToSharp();
-            if (item is Sharp.PdfObject own)
-            {
-                // A stream can only be written as an indirect object.
-                if (owner != null) Attach(owner, own, false);
-                if (own.Reference != null) return own.Reference;
-            }
-            return item;
+            Sharp.PdfItem item = value?.ToSharp() ?? Sharp.PdfNull.Value;
+            if (!(item is Sharp.PdfObject own)) return item;
+            Sharp.PdfDocument doc = container.Owner ?? (Owners.TryGetValue(container, out Sharp.PdfDocument d) ? d : null);
+            if (doc != null) Attach(doc, own, false);
+            return (Sharp.PdfItem)own.Reference ?? own;
         }
 
         /// <summary>
-        /// Gives a new object and the objects it holds directly to the document, making streams (and the object
-        /// itself when asked) indirect.
+        /// Gives an object and what it holds directly to the document; streams (and the object itself when asked) become
+        /// indirect, as a stream can only be written as an indirect object.
         /// </summary>
         internal static void Attach(Sharp.PdfDocument doc, Sharp.PdfObject obj, bool indirect)
         {
-            if (obj.Reference != null) return;
-            if (indirect || (obj is Sharp.PdfDictionary sd && sd.Stream != null))
-            {
-                doc.Internals.AddObject(obj);
-                if (obj.Reference == null) return;
-            }
-            IEnumerable<Sharp.PdfItem> children = obj is Sharp.PdfDictionary d ? d.Elements.Values
-                : obj is Sharp.PdfArray a ? a.Elements : Enumerable.Empty<Sharp.PdfItem>();
-            List<(Sharp.PdfObject, Sharp.PdfObject)> replaced = new List<(Sharp.PdfObject, Sharp.PdfObject)>();
-            foreach (Sharp.PdfItem child in children.ToList())
-            {
-                if (child is Sharp.PdfObject c && !(child is Sharp.Advanced.PdfReference) && c.Reference == null)
-                {
-                    Attach(doc, c, false);
-                    if (c.Reference != null) replaced.Add((c, c));
-                }
-            }
-            // Children that became indirect are held by reference from now on.
-            foreach ((Sharp.PdfObject child, _) in replaced)
-            {
-                if (obj is Sharp.PdfDictionary dict)
-                {
-                    foreach (string key in dict.Elements.Keys.ToList())
-                        if (ReferenceEquals(dict.Elements[key], child)) dict.Elements[key] = child.Reference;
-                }
-                else if (obj is Sharp.PdfArray arr)
-                {
-                    for (int i = 0; i < arr.Elements.Count; i++)
-                        if (ReferenceEquals(arr.Elements[i], child)) arr.Elements[i] = child.Reference;
-                }
-            }
+            if ((indirect || obj is Sharp.PdfDictionary { Stream: not null }) && obj.Reference == null) doc.Internals.AddObject(obj);
+            else if (obj.Reference != null || obj.Owner != null || Owners.TryGetValue(obj, out _)) return;
+            if (obj.Owner == null && !Owners.TryGetValue(obj, out _)) Owners.Add(obj, doc);
+            if (obj is Sharp.PdfDictionary dict)
+                foreach (string key in dict.Elements.Keys.ToList()) dict.Elements[key] = Held(doc, dict.Elements[key]);
+            else if (obj is Sharp.PdfArray array)
+                for (int i = 0; i < array.Elements.Count; i++) array.Elements[i] = Held(doc, array.Elements[i]);
         }
 
-        private static byte[] StringBytes(string value, Sharp.PdfStringEncoding encoding)
+        private static Sharp.PdfItem Held(Sharp.PdfDocument doc, Sharp.PdfItem item)
         {
-            if (encoding == Sharp.PdfStringEncoding.Unicode)
-                return new byte[] { 0xFE, 0xFF }.Concat(Encoding.BigEndianUnicode.GetBytes(value)).ToArray();
-            return value.Select(c => (byte)c).ToArray();
+            if (!(item is Sharp.PdfObject child)) return item;
+            Attach(doc, child, false);
+            return (Sharp.PdfItem)child.Reference ?? child;
         }
+
+        private static byte[] StringBytes(string value, Sharp.PdfStringEncoding encoding) =>
+            encoding == Sharp.PdfStringEncoding.Unicode
+                ? new byte[] { 0xFE, 0xFF }.Concat(System.Text.Encoding.BigEndianUnicode.GetBytes(value)).ToArray()
+                : value.Select(c => (byte)c).ToArray();
     }
 }

@@ -9,22 +9,15 @@ namespace iText.Kernel.Pdf.Annot
 
         private readonly PdfDictionary _dict;
 
-        internal PdfAnnotation(PdfDictionary dict) { _dict = dict; }
-
         protected PdfAnnotation(Rectangle rect, string subtype)
         {
             _dict = new PdfDictionary();
             _dict.Put(PdfName.Type, new PdfName("Annot"));
             _dict.Put(PdfName.Subtype, new PdfName(subtype));
-            _dict.Put(PdfName.Rect, new PdfArray(new[] { rect.GetLeft(), rect.GetBottom(), rect.GetRight(), rect.GetTop() }));
+            _dict.Put(PdfName.Rect, new PdfArray(rect));
         }
 
         public PdfDictionary GetPdfObject() => _dict;
-
-        public PdfName GetSubtype() => _dict.GetAsName(PdfName.Subtype);
-
-        /// <summary>The annotation name, /NM.</summary>
-        public PdfString GetName() => _dict.GetAsString(PdfName.NM);
 
         public PdfAnnotation SetName(PdfString name)
         {
@@ -41,13 +34,7 @@ namespace iText.Kernel.Pdf.Annot
 
         public PdfAnnotation SetNormalAppearance(PdfDictionary appearance)
         {
-            PdfDictionary ap = _dict.GetAsDictionary(PdfName.AP);
-            if (ap == null)
-            {
-                ap = new PdfDictionary();
-                _dict.Put(PdfName.AP, ap);
-            }
-            ap.Put(PdfName.N, appearance);
+            _dict.GetOrPutDictionary(PdfName.AP).Put(PdfName.N, appearance);
             return this;
         }
     }

@@ -24,10 +24,6 @@ namespace iText.Kernel.Pdf.Canvas
         {
         }
 
-        public PdfResources GetResources() => _resources;
-
-        public PdfDocument GetDocument() => _document;
-
         public PdfCanvas SaveState() => Op("q");
 
         public PdfCanvas RestoreState() => Op("Q");

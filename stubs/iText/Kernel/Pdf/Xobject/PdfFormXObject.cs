@@ -19,19 +19,9 @@ namespace iText.Kernel.Pdf.Xobject
             PdfStream s = GetPdfObject();
             s.Put(PdfName.Type, PdfName.XObject);
             s.Put(PdfName.Subtype, PdfName.Form);
-            s.Put(PdfName.BBox, new PdfArray(new[] { bbox.GetLeft(), bbox.GetBottom(), bbox.GetRight(), bbox.GetTop() }));
+            s.Put(PdfName.BBox, new PdfArray(bbox));
         }
 
-        /// <summary>The form's own resources, made empty when it has none.</summary>
-        public PdfResources GetResources()
-        {
-            PdfDictionary resources = GetPdfObject().GetAsDictionary(PdfName.Resources);
-            if (resources == null)
-            {
-                resources = new PdfDictionary();
-                GetPdfObject().Put(PdfName.Resources, resources);
-            }
-            return new PdfResources(resources);
-        }
+        public PdfResources GetResources() => new PdfResources(GetPdfObject().GetOrPutDictionary(PdfName.Resources));
     }
 }

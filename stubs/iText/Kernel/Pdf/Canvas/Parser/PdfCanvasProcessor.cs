@@ -24,8 +24,6 @@ namespace iText.Kernel.Pdf.Canvas.Parser
         internal PdfFont Font;
 
         internal CanvasGraphicsState Copy() => (CanvasGraphicsState)MemberwiseClone();
-
-        public Matrix GetCtm() => Ctm;
     }
 
     public class PdfCanvasProcessor
@@ -41,8 +39,6 @@ namespace iText.Kernel.Pdf.Canvas.Parser
             _listener = eventListener;
             _states.Push(new CanvasGraphicsState());
         }
-
-        public IEventListener GetEventListener() => _listener;
 
         public virtual void ProcessPageContent(PdfPage page) => ProcessContent(page.GetContentBytes(), page.GetResources());
 

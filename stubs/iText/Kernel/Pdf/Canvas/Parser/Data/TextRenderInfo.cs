@@ -35,8 +35,6 @@ namespace iText.Kernel.Pdf.Canvas.Parser.Data
 
         public PdfFont GetFont() => _gs.Font;
 
-        public float GetFontSize() => _gs.FontSize;
-
         public int GetTextRenderMode() => _gs.RenderMode;
 
         /// <summary>One info per glyph, each with its own code bytes and place.</summary>

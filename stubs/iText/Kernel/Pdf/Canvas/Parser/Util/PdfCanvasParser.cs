@@ -46,7 +46,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser.Util
                     return n.IndexOf('.') < 0 && int.TryParse(n, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)
                         ? new PdfNumber(i) : new PdfNumber(double.Parse(n, CultureInfo.InvariantCulture));
                 case PdfTokenizer.TokenType.String:
-                    return new PdfString(_tokens.GetByteContent()).SetHexWriting(_tokens.IsHexString());
+                    return new PdfString(_tokens.GetByteContent());
                 case PdfTokenizer.TokenType.Name:
                     return new PdfName(_tokens.GetStringValue());
                 case PdfTokenizer.TokenType.StartArray:
@@ -90,9 +90,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser.Util
                 int k = data.Count;
                 if (k >= 3 && data[k - 1] == 'I' && data[k - 2] == 'E' && PdfTokenizer.IsWhitespace(data[k - 3]))
                 {
-                    long at = _tokens.GetPosition();
-                    int next = _tokens.Read();
-                    _tokens.Seek(at);
+                    int next = _tokens.Peek();
                     if (next == -1 || PdfTokenizer.IsWhitespace(next) || PdfTokenizer.IsDelimiter(next))
                     {
                         data.RemoveRange(k - 3, 3);
