@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows;
 
 namespace Ascon.Pilot.SDK
 {
@@ -60,13 +59,14 @@ namespace Ascon.Pilot.SDK
     }
 
     /// <summary>
-    /// A personal setting with its own editor in the settings window.
+    /// A personal setting with its own editor in the settings window. The editor (a WPF element)
+    /// is left out here: a WPF type in an interface the plug-in implements would stop its class
+    /// from loading where WPF does not run.
     /// </summary>
     public interface ISettingsFeature2
     {
         string Key { get; }
         string Title { get; }
-        FrameworkElement Editor { get; }
         bool IsValid(string settingsItemValue);
         void SetValueProvider(ISettingValueProvider settingValueProvider);
     }

@@ -601,7 +601,7 @@ namespace PdfGraphicLayers.ViewModels
 
 				// Opens the file with the shell's default PDF handler. The temp file is left in
 				// place afterwards.
-				Process.Start(tempPath);
+				Process.Start(new ProcessStartInfo(tempPath) { UseShellExecute = true });
 			}
 		}
 
