@@ -69,6 +69,10 @@ namespace iText.Kernel.Pdf
             if (_writer != null)
             {
                 PdfBridge.FlushAll();
+                // Streams are written compressed, as iText writes them; metadata stays readable.
+                foreach (Sharp.PdfDictionary d in SharpDoc.Internals.GetAllObjects().OfType<Sharp.PdfDictionary>())
+                    if (d.Stream?.Length > 0 && !d.Elements.ContainsKey("/Filter") && d.Elements.GetName("/Type") != "/Metadata")
+                        d.Stream.Zip();
                 SharpDoc.Save(_writer.Target, _writer.CloseStream);
             }
             if (_reader.CloseStream) _reader.Source.Dispose();
