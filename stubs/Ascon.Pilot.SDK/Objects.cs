@@ -99,7 +99,6 @@ namespace Ascon.Pilot.SDK
 
     public interface IOrganisationUnit
     {
-        int Id { get; }
         string Title { get; }
     }
 
