@@ -340,7 +340,7 @@ internal sealed class OverlayPainter
             return false;
         if ((hex.Length != 8 && hex.Length != 6)
             || !uint.TryParse(hex, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out uint argb))
-            throw new FormatException("Colour '" + text + "' is not #AARRGGBB.");
+            throw new System.FormatException("Colour '" + text + "' is not #AARRGGBB.");
         if (hex.Length == 6)
             argb |= 0xFF000000;
         alpha = (argb >> 24) / 255f;
