@@ -57,8 +57,7 @@ namespace PdfGraphicLayers.Tests.PdfTool
         private static string Stream(string dictionary, string content) =>
             "<< " + dictionary + " /Length " + content.Length + " >>\nstream\n" + content + "\nendstream";
 
-        public static string Text(string text, double x, double y) =>
-            "BT /F1 12 Tf " + x.ToString(CultureInfo.InvariantCulture) + " " + y.ToString(CultureInfo.InvariantCulture) + " Td (" + text + ") Tj ET";
+        public static string Text(string text, int x, int y) => $"BT /F1 12 Tf {x} {y} Td ({text}) Tj ET";
 
         public static byte[] Apply(byte[] pdf, string json, bool flatten)
         {
@@ -76,10 +75,9 @@ namespace PdfGraphicLayers.Tests.PdfTool
             + ",\"primitives\":[" + string.Join(",", primitives) + "]}]}";
 
         /// <summary>
-        /// An opaque red filled rect of w by h at the overlay's origin.
+        /// An opaque red filled rect of 60 by 30 at the overlay's origin.
         /// </summary>
-        public static string RedRect(double w, double h) =>
-            "{\"type\":\"rect\",\"rect\":[0,0," + w.ToString(CultureInfo.InvariantCulture) + "," + h.ToString(CultureInfo.InvariantCulture) + "],\"stroke\":\"\",\"fill\":\"#FFFF0000\"}";
+        public const string RedRect = "{\"type\":\"rect\",\"rect\":[0,0,60,30],\"stroke\":\"\",\"fill\":\"#FFFF0000\"}";
 
         public static Sharp.PdfDocument Open(byte[] pdf) =>
             Sharp.IO.PdfReader.Open(new MemoryStream(pdf), Sharp.IO.PdfDocumentOpenMode.Import);
@@ -88,42 +86,30 @@ namespace PdfGraphicLayers.Tests.PdfTool
         /// pdftotext's text of one page.
         /// </summary>
         public static string PageText(byte[] pdf, int page) =>
-            Encoding.UTF8.GetString(Poppler("pdftotext", pdf, "-f " + page + " -l " + page + " -layout", "-"));
+            Encoding.UTF8.GetString(Poppler("pdftotext -layout -f " + page + " -l " + page + " - -", pdf));
 
         /// <summary>
         /// The page as pdftoppm draws it at 72 dpi, so a pixel is a point of the page as a reader
         /// sees it.
         /// </summary>
         public static Picture Render(byte[] pdf, int page) =>
-            new Picture(Poppler("pdftoppm", pdf, "-r 72 -f " + page + " -l " + page + " -singlefile", null));
+            new Picture(Poppler("pdftoppm -r 72 -singlefile -f " + page + " -l " + page + " -", pdf));
 
-        private static byte[] Poppler(string tool, byte[] pdf, string options, string output)
+        private static byte[] Poppler(string command, byte[] pdf)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                string file = Path.Combine(dir, "in.pdf");
-                File.WriteAllBytes(file, pdf);
-                string target = output ?? Path.Combine(dir, "out");
-                var info = new ProcessStartInfo(tool, options + " \"" + file + "\" " + (output ?? "\"" + target + "\""))
-                {
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                };
-                using Process process = Process.Start(info);
-                var stdout = new MemoryStream();
-                process.StandardOutput.BaseStream.CopyTo(stdout);
-                string errors = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                // poppler reports damaged files on stderr while still drawing what it can.
-                Assert.True(process.ExitCode == 0 && !errors.Contains("Error"), tool + ": " + errors);
-                return output != null ? stdout.ToArray() : File.ReadAllBytes(target + ".ppm");
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            string[] parts = command.Split(' ', 2);
+            var info = new ProcessStartInfo(parts[0], parts[1]) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            using Process process = Process.Start(info);
+            var errors = process.StandardError.ReadToEndAsync();
+            // poppler reads the whole file before it writes anything.
+            process.StandardInput.BaseStream.Write(pdf);
+            process.StandardInput.Close();
+            var stdout = new MemoryStream();
+            process.StandardOutput.BaseStream.CopyTo(stdout);
+            process.WaitForExit();
+            // poppler reports damaged files on stderr while still drawing what it can.
+            Assert.True(process.ExitCode == 0 && !errors.Result.Contains("Error"), command + ": " + errors.Result);
+            return stdout.ToArray();
         }
 
         internal sealed class Picture
@@ -133,11 +119,9 @@ namespace PdfGraphicLayers.Tests.PdfTool
 
             public Picture(byte[] ppm)
             {
-                _ppm = ppm;
                 // "P6\n<w> <h>\n255\n" and then RGB bytes.
-                string[] header = Encoding.ASCII.GetString(ppm, 0, 40).Split(new[] { '\n', ' ' }, 5);
-                Width = int.Parse(header[1], CultureInfo.InvariantCulture);
-                Height = int.Parse(header[2], CultureInfo.InvariantCulture);
+                string[] header = Encoding.ASCII.GetString(ppm, 0, 40).Split('\n', ' ');
+                (_ppm, Width, Height) = (ppm, int.Parse(header[1]), int.Parse(header[2]));
                 _start = ppm.Length - Width * Height * 3;
             }
 
