@@ -124,6 +124,7 @@ public static class PdfApplyEngine
                 }
                 else if (notFound?.Action == MarkerNotFoundAction.drawInPageCorner && fallbackPages.Contains(pageNumber))
                 {
+                    // Degrees counter-clockwise as the reader sees the page, as PDF angles run.
                     turn = notFound.Rotate ?? 0;
                     spots.Add(frame.FromCorner(notFound.Corner ?? placement.Corner, notFound.Offset, drawing.Size(turn)));
                 }
