@@ -44,6 +44,20 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
             get { return _items.TryGetValue(key, out var item) ? item : ContextItem.Empty; }
             set { _items[key] = value; }
         }
+
+        /// <summary>
+        /// The context after the token: the items meant for its kind end with it, then it writes its own.
+        /// </summary>
+        internal TokenContext After(TokenBase token)
+        {
+            var next = new TokenContext();
+            foreach (var item in _items.Where(x => x.Value.Scope == null || !SearchExpressionParser.Admits(x.Value.Scope, token.GetType())))
+            {
+                next._items.Add(item.Key, item.Value);
+            }
+            token.UpdateTokenContext(next);
+            return next;
+        }
     }
 
     public interface IToken
@@ -80,7 +94,7 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
         public virtual bool IsTerminal => true;
         public TokenContext Context { get; set; } = new TokenContext();
         /// <summary>
-        /// Kinds of token that may follow; a base type admits all its grammar's kinds.
+        /// Kinds of token that may follow; an abstract kind admits the grammar's kinds derived straight from it.
         /// </summary>
         protected internal abstract List<Type> ValidNextTypes { get; }
 
@@ -156,6 +170,7 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
     /// </summary>
     public interface ISearchExpression
     {
+        IReadOnlyList<IToken> Tokens { get; }
     }
 
     public sealed class SearchExpression : ISearchExpression
@@ -165,7 +180,19 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
         public SearchExpression(string text)
         {
             _text = text ?? string.Empty;
+            Tokens = Array.Empty<IToken>();
         }
+
+        /// <summary>
+        /// The tokens written with their aliases in the user's language.
+        /// </summary>
+        public SearchExpression(IReadOnlyList<IToken> tokens)
+        {
+            Tokens = tokens;
+            _text = string.Concat(tokens.Select(x => x.Alias));
+        }
+
+        public IReadOnlyList<IToken> Tokens { get; }
 
         public override string ToString() => _text;
     }
@@ -207,10 +234,23 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
             => nextTokens;
 
         /// <summary>
-        /// The stored (invariant) expression in the user's language. The text is passed through
-        /// as it is until the grammar is read.
+        /// The stored (invariant) expression in the user's language. A text the grammar does not
+        /// read is passed on as it is, for the search to report.
         /// </summary>
         public ISearchExpression ToLocalizedExpression(string invariantExpression)
-            => new SearchExpression(invariantExpression);
+        {
+            var tokens = SearchExpressionParser.Parse(InvariantCultureContext, invariantExpression);
+            return tokens != null ? new SearchExpression(tokens) : new SearchExpression(invariantExpression);
+        }
+
+        /// <summary>
+        /// Reads an expression written in this context's language; null when it does not follow
+        /// the grammar.
+        /// </summary>
+        public ISearchExpression Parse(string expression)
+        {
+            var tokens = SearchExpressionParser.Parse(this, expression);
+            return tokens != null ? new SearchExpression(tokens) : null;
+        }
     }
 }
