@@ -9,6 +9,8 @@ using Sharp = PdfSharp.Pdf;
 
 namespace PdfGraphicLayers.Tests.PdfTool
 {
+    // Tests that redirect Console share this collection, so they never run at the same time.
+    [Collection("Console")]
     public class EngineTests
     {
         // "Stamp" as StampApplier names it: Base64 of its UTF-16 bytes.
