@@ -10,8 +10,8 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
     /// Reads the text from the factory's start tokens, each token admitting its ValidNextTypes:
     /// keywords by their alias in the context's language, argument values up to the next token.
     /// Where readings compete, keywords and suggested values go before typed-in values and short
-    /// values before long ones (a title may hold spaces); the first reading that uses up the text
-    /// and ends on a terminal token is taken.
+    /// values before long ones (a suggested title may hold spaces); the first reading that uses up
+    /// the text and ends on a terminal token is taken.
     /// </summary>
     internal sealed class SearchExpressionParser
     {
@@ -68,6 +68,7 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
             {
                 if (candidate is ArgumentTokenBase argument)
                 {
+                    var first = true;
                     foreach (var end in ValueEnds(position, argument))
                     {
                         var value = _text.Substring(position, end - position);
@@ -78,10 +79,13 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
                             continue;
                         }
                         var suggestion = _context.GetPresetItems(token).FirstOrDefault(x => x.Value == value);
-                        if (token.ValidateAttributeValue(suggestion ?? new PresetItem(value, value, null, null, token.AllowCustomValues)))
+                        // A typed-in value ends at the first token that may follow; only a suggested
+                        // one reaches farther.
+                        if ((suggestion != null || first) && token.ValidateAttributeValue(suggestion ?? new PresetItem(value, value, null, null, token.AllowCustomValues)))
                         {
                             readings.Add((token, end, suggestion == null));
                         }
+                        first = false;
                     }
                 }
                 else if (StartsWith(position, KeywordAlias(candidate)))
