@@ -11,6 +11,9 @@ using static PdfGraphicLayers.Tests.Crypto.TestPki;
 
 namespace PdfGraphicLayers.Tests.Crypto
 {
+    // Inside the namespace, so it wins over the plug-in's PdfGraphicLayers.Resources namespace.
+    using Resources = CryptoProvider.CryptoAPI.Common.Properties.Resources;
+
     public class SignatureAttributeTests
     {
         [Theory]

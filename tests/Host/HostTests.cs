@@ -14,7 +14,7 @@ using PageCorner = PdfTool.PageCorner;
 using PdfApplyEngine = PdfTool.PdfApplyEngine;
 using Sharp = PdfSharp.Pdf;
 
-namespace PdfGraphicLayers.Tests.Host
+namespace PdfGraphicLayers.Tests.HostJobs
 {
     /// <summary>
     /// Each job of the plug-in through the host client stand-in, over a store folder made per test.
