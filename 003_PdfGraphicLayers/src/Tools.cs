@@ -17,7 +17,7 @@ namespace PdfGraphicLayers
         /// </summary>
         public static IFile GetPdfFile(this IDataObject document, DateTime? version)
         {
-            var snapshot = document.PreviousFileSnapshots.Prepend(document.ActualFileSnapshot).FirstOrDefault(x => x.Created == version);
+            var snapshot = document.AllFileSnapshots().FirstOrDefault(x => x.Created == version);
             if (snapshot == null)
                 throw new InvalidOperationException(
                     $"Document {document.Id} version {version} not found");
@@ -30,6 +30,14 @@ namespace PdfGraphicLayers
                     "Document " + document.DisplayName + " does not contain PDF files");
 
             return file;
+        }
+
+        /// <summary>
+        /// The actual snapshot first, then the previous ones.
+        /// </summary>
+        public static IEnumerable<IFilesSnapshot> AllFileSnapshots(this IDataObject document)
+        {
+            return document.PreviousFileSnapshots.Prepend(document.ActualFileSnapshot);
         }
 
         public static IFilesSnapshot GetFilesSnapshot(IDataObject document, DateTime? documentVersion)
