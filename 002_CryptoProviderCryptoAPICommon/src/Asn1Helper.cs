@@ -219,7 +219,7 @@ namespace CryptoProvider.CryptoAPI.Common
         }
 
         /// <summary>
-        /// Each level needs the one before: EPES needs a policy attribute, T a signature timestamp,
+        /// Each level needs the one before: EPES needs a signed policy attribute, T a signature timestamp,
         /// C needs T plus certificate and revocation refs, X-L needs C plus certificate and
         /// revocation values. A later match overwrites an earlier one, so T wins over EPES.
         /// </summary>
@@ -228,14 +228,14 @@ namespace CryptoProvider.CryptoAPI.Common
             CadesLevel level = CadesLevel.CadesBes;
             bool isAllow = true;
 
+            var policyIndicator = signerInfo.SignedAttributes?.GetAll(PkcsObjectIdentifiers.IdAAEtsSigPolicyID);
+            bool isEpes = isAllow && (policyIndicator?.Count > 0);
+            level = isEpes ? CadesLevel.CadesEpes : level;
+
             if(signerInfo.UnsignedAttributes == null)
             {
                 return level;
             }
-
-            var policyIndicator = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsSigPolicyID);
-            bool isEpes = isAllow && (policyIndicator?.Count > 0);
-            level = isEpes ? CadesLevel.CadesEpes : level;
 
             var timestampValues = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
             bool isT = isAllow && timestampValues != null && timestampValues.Count > 0;

@@ -28,7 +28,7 @@ namespace PdfGraphicLayers.Tests.Crypto
         [InlineData("ts cref rref cval rval esc arch", CadesLevel.CadesA)]
         [InlineData("ts cref rref cval rval arch", CadesLevel.CadesC)]
         [InlineData("arch", CadesLevel.CadesBes)]
-        public void CadesLevelFollowsUnsignedAttributes(string attributes, CadesLevel expected)
+        public void CadesLevelFollowsAttributes(string attributes, CadesLevel expected)
         {
             var oids = new System.Collections.Generic.Dictionary<string, string>
             {

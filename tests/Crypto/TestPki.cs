@@ -45,7 +45,8 @@ namespace PdfGraphicLayers.Tests.Crypto
         }
 
         /// <summary>
-        /// Unsigned attributes named by OID carry a DER NULL: the level depends on their presence only.
+        /// Attributes named by OID carry a DER NULL: the level depends on their presence only. The
+        /// policy identifier is signed, as CAdES-EPES has it; the others are unsigned.
         /// </summary>
         public static byte[] Sign(X509Certificate2 cert, DateTime? signingTime = null, string role = null, params string[] unsignedOids)
         {
@@ -60,7 +61,8 @@ namespace PdfGraphicLayers.Tests.Crypto
             }
             foreach (string oid in unsignedOids)
             {
-                signer.UnsignedAttributes.Add(new AsnEncodedData(oid, new byte[] { 5, 0 }));
+                var attributes = oid == PkcsObjectIdentifiers.IdAAEtsSigPolicyID.Id ? signer.SignedAttributes : signer.UnsignedAttributes;
+                attributes.Add(new AsnEncodedData(oid, new byte[] { 5, 0 }));
             }
 
             var cms = new SignedCms(new ContentInfo(Document), true);
