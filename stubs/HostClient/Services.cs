@@ -194,7 +194,7 @@ namespace HostClient
                     null => string.Empty,
                     string text => text,
                     IFormattable formattable => formattable.ToString(m.Groups[2].Success ? m.Groups[2].Value : null, Culture),
-                    IEnumerable<string> list => string.Join(", ", list),
+                    System.Collections.IEnumerable list => string.Join(", ", list.Cast<object>()),
                     _ => value.ToString()
                 };
             });
