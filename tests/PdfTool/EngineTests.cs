@@ -17,6 +17,8 @@ namespace PdfGraphicLayers.Tests.PdfTool
         private const string Name = "UwB0AGEAbQBwAA==";
         private const string BottomRight = "{\"mode\":\"corner\",\"corner\":\"bottomRight\",\"offset\":[10,20]}";
         private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAAECAYAAACp8Z5+AAAAEUlEQVR42mNgOMHwHwWTLgAAtakccczuBykAAAAASUVORK5CYII=";
+        // One blue pixel through a palette, whose colour table is an object of its own.
+        private const string PalettePng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAMAAAAoyzS7AAAAA1BMVEUAAP+KeNJXAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg==";
 
         [Theory]
         [InlineData(false)]
@@ -148,6 +150,7 @@ namespace PdfGraphicLayers.Tests.PdfTool
                 "{\"type\":\"line\",\"from\":[0,30],\"to\":[90,30],\"stroke\":\"#FF000000\",\"strokeWidth\":1}",
                 "{\"type\":\"polyline\",\"points\":[[0,40],[45,50],[90,40]],\"stroke\":\"#FF0000FF\",\"strokeWidth\":1}",
                 "{\"type\":\"image\",\"rect\":[100,0,40,20],\"base64\":\"" + Png + "\"}",
+                "{\"type\":\"image\",\"rect\":[150,0,40,20],\"base64\":\"" + PalettePng + "\"}",
                 "{\"type\":\"barcode\",\"kind\":\"qr\",\"rect\":[0,60,100,100],\"value\":\"https://example.org/doc/42\",\"options\":{\"ecLevel\":\"H\"}}",
                 "{\"type\":\"barcode\",\"kind\":\"code128\",\"rect\":[0,170,240,60],\"value\":\"DOC-42\",\"options\":{\"showText\":true}}",
             };
@@ -160,7 +163,10 @@ namespace PdfGraphicLayers.Tests.PdfTool
             Assert.Equal(new[] { "LiberationSerif-Bold", "Roboto-Regular" }, fonts.Select(f => f.Elements.GetName("/BaseFont").Split('+')[1]).OrderBy(n => n));
             Assert.All(fonts, font => Assert.NotNull(Deref(font.Elements.GetArray("/DescendantFonts")!.Elements[0])
                 .Elements.GetDictionary("/FontDescriptor")!.Elements.GetReference("/FontFile2")));
-            Assert.Equal("/Image", Objects(resources, "/XObject").Single().Elements.GetName("/Subtype"));
+            Assert.All(Objects(resources, "/XObject"), x => Assert.Equal("/Image", x.Elements.GetName("/Subtype")));
+            // Every Flate stream is a whole zlib stream, ending in the Adler-32 of what it holds.
+            foreach (var s in Open(pdf).Internals.GetAllObjects().OfType<Sharp.PdfDictionary>().Where(d => d.Elements.GetName("/Filter") == "/FlateDecode"))
+                Assert.Equal(Adler32(s.Stream.UnfilteredValue), s.Stream.Value.TakeLast(4));
 
             string text = PageText(pdf, 1);
             Assert.Contains("Лист 1", text);
@@ -170,6 +176,7 @@ namespace PdfGraphicLayers.Tests.PdfTool
             Assert.True(page.IsRed(110, 110));
             Assert.Equal((0, 200, 0), page.At(170, 110));
             Assert.True(page.At(220, 110).G > 150 && page.At(220, 110).R < 60);
+            Assert.True(page.At(270, 110) is (< 60, < 60, > 200));
             Assert.Equal("https://example.org/doc/42", Decode(page, 100, 160, 100, 100));
             Assert.Equal("DOC-42", Decode(page, 100, 270, 240, 60));
         }
@@ -192,6 +199,17 @@ namespace PdfGraphicLayers.Tests.PdfTool
             Assert.Equal((595 - 10 - 60, 20, 60, 30), Render(pdf, 3).RedBox());
             using var stream = new MemoryStream(pdf);
             Assert.Equal(new[] { Name }, PdfApplyEngine.GetOverlayNames(stream));
+        }
+
+        private static byte[] Adler32(byte[] data)
+        {
+            uint a = 1, b = 0;
+            foreach (byte x in data)
+            {
+                a = (a + x) % 65521;
+                b = (b + a) % 65521;
+            }
+            return new[] { (byte)(b >> 8), (byte)b, (byte)(a >> 8), (byte)a };
         }
 
         private static int Dark(Picture page, int x, int y, int w, int h) =>

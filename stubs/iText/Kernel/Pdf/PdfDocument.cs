@@ -72,10 +72,28 @@ namespace iText.Kernel.Pdf
                 // Streams are written compressed, as iText writes them; metadata stays readable.
                 foreach (Sharp.PdfDictionary d in SharpDoc.Internals.GetAllObjects().OfType<Sharp.PdfDictionary>())
                     if (d.Stream?.Length > 0 && !d.Elements.ContainsKey("/Filter") && d.Elements.GetName("/Type") != "/Metadata")
-                        d.Stream.Zip();
+                    {
+                        d.Stream.Value = Deflate(d.Stream.Value);
+                        d.Elements.SetName("/Filter", "/FlateDecode");
+                        d.Elements.SetInteger("/Length", d.Stream.Value.Length);
+                    }
                 SharpDoc.Save(_writer.Target, _writer.CloseStream);
             }
             if (_reader.CloseStream) _reader.Source.Dispose();
+        }
+
+        /// <summary>A whole zlib stream; PDFsharp's own encoder leaves out the last block and the checksum.</summary>
+        private static byte[] Deflate(byte[] data)
+        {
+            var z = new MemoryStream();
+            z.WriteByte(0x78);
+            z.WriteByte(0x9C);
+            using (var deflate = new System.IO.Compression.DeflateStream(z, System.IO.Compression.CompressionLevel.Optimal, true))
+                deflate.Write(data, 0, data.Length);
+            uint a = 1, b = 0;
+            foreach (byte x in data) { a = (a + x) % 65521; b = (b + a) % 65521; }
+            z.Write(new[] { (byte)(b >> 8), (byte)b, (byte)(a >> 8), (byte)a }, 0, 4);
+            return z.ToArray();
         }
     }
 

@@ -28,14 +28,22 @@ namespace iText.Kernel.Pdf.Xobject
 
         private static PdfStream Copy(Sharp.PdfDictionary source)
         {
-            var copy = new PdfStream(source.Stream.Value);
+            // PDFsharp's Flate data lacks its end, so it is stored decoded and compressed again on saving.
+            bool flate = source.Elements.GetName("/Filter") == "/FlateDecode";
+            var copy = new PdfStream(flate ? source.Stream.UnfilteredValue : source.Stream.Value);
             foreach (string key in source.Elements.Keys)
-            {
-                Sharp.PdfItem item = source.Elements[key];
-                copy.Inner.Elements[key] = item is Sharp.Advanced.PdfReference r && r.Value is Sharp.PdfDictionary d && d.Stream != null
-                    ? Copy(d).Inner
-                    : item;
-            }
+                if (!flate || key != "/Filter")
+                    copy.Inner.Elements[key] = CopyItem(source.Elements[key]);
+            return copy;
+        }
+
+        /// <summary>The scratch document's references, in arrays too (an indexed colour space's palette), become copies.</summary>
+        private static Sharp.PdfItem CopyItem(Sharp.PdfItem item)
+        {
+            if (item is Sharp.Advanced.PdfReference r && r.Value is Sharp.PdfDictionary d && d.Stream != null) return Copy(d).Inner;
+            if (!(item is Sharp.PdfArray array)) return item;
+            var copy = new Sharp.PdfArray();
+            foreach (Sharp.PdfItem element in array.Elements) copy.Elements.Add(CopyItem(element));
             return copy;
         }
     }
