@@ -18,7 +18,7 @@ namespace PdfGraphicLayers.Tests.PdfTool
     internal static class EngineTestPdf
     {
         /// <summary>
-        /// One page per content, with Helvetica as /F1; a page whose content names /Fm1 has that
+        /// One page per content, with Helvetica as /F1 (and Times-Roman as /F2 without its widths); a page whose content names /Fm1 has that
         /// form, which draws "@@FORM@@" at (100, 500).
         /// </summary>
         public static byte[] Make(params (string Content, int Rotate)[] pages)
@@ -35,7 +35,7 @@ namespace PdfGraphicLayers.Tests.PdfTool
             for (int i = 0; i < pages.Length; i++)
             {
                 objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Rotate " + pages[i].Rotate
-                    + " /Resources " + (pages[i].Content.Contains("/Fm1") ? "4 0 R" : "<< /Font << /F1 3 0 R >> >>")
+                    + " /Resources " + (pages[i].Content.Contains("/Fm1") ? "4 0 R" : "<< /Font << /F1 3 0 R /F2 << /Type /Font /Subtype /Type1 /BaseFont /Times-Roman >> >> >>")
                     + " /Contents " + (7 + 2 * i) + " 0 R >>");
                 objects.Add(Stream(string.Empty, pages[i].Content));
             }

@@ -32,6 +32,8 @@ namespace PdfGraphicLayers.Tests.PdfTool
         // The " operator's character spacing of 2 widens each gap after a glyph.
         [InlineData("BT /F1 12 Tf 14 TL 100 714 Td 0 2 ({{M}}) \" ET", "{{M}}", 100, Bottom, 34.028)]
         [InlineData("BT /F1 12 Tf 100 700 Td (Sign \\(M\\)) Tj ET", "(M)", 127.348, Bottom, 17.988)]
+        // Times-Roman by its own standard widths: "Sign: " is 2362 units, "{{M}}" 2809.
+        [InlineData("BT /F2 12 Tf 100 700 Td (Sign: {{M}}) Tj ET", "{{M}}", 128.344, Bottom, 33.708)]
         [InlineData("q 1 0 0 1 10 -100 cm /Fm1 Do Q", "@@FORM@@", 110, 400 - 2.484, 84.048)]
         public void FindsMarkerBox(string content, string marker, double x, double y, double width)
         {

@@ -59,12 +59,13 @@ namespace iText.Kernel.Font
         private readonly Dictionary<int, double> _widths = new Dictionary<int, double>();
         private readonly Dictionary<int, string> _text = new Dictionary<int, string>();
         private readonly bool _composite, _standard;
+        private readonly string _baseFont;
         private readonly double _defaultWidth, _ascent = 718, _descent = -207;
 
         public DocumentFont(PdfDictionary dict) : base(dict)
         {
             string subtype = dict.GetAsName(PdfName.Subtype)?.GetValue();
-            string baseFont = dict.GetAsName(PdfName.BaseFont)?.GetValue() ?? string.Empty;
+            string baseFont = _baseFont = dict.GetAsName(PdfName.BaseFont)?.GetValue() ?? string.Empty;
             PdfDictionary metrics = dict;
             if (subtype == "Type0")
             {
@@ -84,7 +85,7 @@ namespace iText.Kernel.Font
                 for (int i = 0; widths != null && i < widths.Size(); i++)
                     _widths[first + i] = widths.GetAsNumber(i)?.GetValue() ?? 0;
                 _defaultWidth = dict.GetAsDictionary(PdfName.FontDescriptor)?.GetAsNumber(new PdfName("MissingWidth"))?.GetValue() ?? 0;
-                // The standard fonts may leave out their widths: Courier's are fixed, the others are taken as Helvetica's.
+                // The standard fonts may leave out their widths: Courier's are fixed, the others are in FontTables.
                 _standard = widths == null;
                 if (_standard && baseFont.StartsWith("Courier", StringComparison.Ordinal)) _defaultWidth = 600;
             }
@@ -118,7 +119,7 @@ namespace iText.Kernel.Font
         internal override double CodeWidth(int code)
         {
             if (_widths.TryGetValue(code, out double w)) return w;
-            if (_standard && _text.TryGetValue(code, out string s) && s.Length > 0) return FontTables.HelveticaWidth(s[0]);
+            if (_standard && _text.TryGetValue(code, out string s) && s.Length > 0) return FontTables.StandardWidth(_baseFont, s[0]);
             return _defaultWidth;
         }
 
