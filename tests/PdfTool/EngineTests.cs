@@ -54,6 +54,12 @@ namespace PdfGraphicLayers.Tests.PdfTool
                 // The stream can be read again after the names were read.
                 using var stream = new MemoryStream(pdf);
                 Assert.Equal(PdfApplyEngine.GetOverlayNames(stream), PdfApplyEngine.GetOverlayNames(stream));
+                // A file that wants its owner's password for changes is still read.
+                Sharp.PdfDocument locked = Sharp.IO.PdfReader.Open(new MemoryStream(pdf), Sharp.IO.PdfDocumentOpenMode.Modify);
+                locked.SecuritySettings.OwnerPassword = "owner";
+                using var lockedPdf = new MemoryStream();
+                locked.Save(lockedPdf, false);
+                Assert.Equal(new[] { Name }, PdfApplyEngine.GetOverlayNames(new MemoryStream(lockedPdf.ToArray())));
             }
             finally
             {

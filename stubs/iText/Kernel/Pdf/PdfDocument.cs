@@ -47,7 +47,7 @@ namespace iText.Kernel.Pdf
             var copy = new MemoryStream();
             reader.Source.CopyTo(copy);
             copy.Position = 0;
-            SharpDoc = PdfSharp.Pdf.IO.PdfReader.Open(copy, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+            SharpDoc = PdfSharp.Pdf.IO.PdfReader.Open(copy, writer == null ? PdfSharp.Pdf.IO.PdfDocumentOpenMode.ReadOnly : PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
         }
 
         public int GetNumberOfPages() => SharpDoc.PageCount;
