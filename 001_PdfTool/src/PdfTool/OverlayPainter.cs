@@ -89,11 +89,8 @@ internal sealed class OverlayPainter
                     drawing.Add(At(text.Position, 0), At(text.Position, 1) + descent,
                         font.GetWidth(value, size), font.GetAscent(value, size) - descent);
                     break;
-                case RectPrimitiveSpec rect:
-                    AddStroked(drawing, rect.Rect, rect.Stroke, rect.StrokeWidth);
-                    break;
-                case EllipsePrimitiveSpec ellipse:
-                    AddStroked(drawing, ellipse.Rect, ellipse.Stroke, ellipse.StrokeWidth);
+                case ShapePrimitiveSpec shape:
+                    AddStroked(drawing, shape.Rect, shape.Stroke, shape.StrokeWidth);
                     break;
                 case LinePrimitiveSpec line:
                     AddPoints(drawing, new[] { line.From, line.To }, line.StrokeWidth);

@@ -91,7 +91,10 @@ internal sealed class TextPrimitiveSpec : PrimitiveSpec
     public string? Color { get; init; }
 }
 
-internal sealed class RectPrimitiveSpec : PrimitiveSpec
+/// <summary>
+/// A closed shape drawn within its rect.
+/// </summary>
+internal abstract class ShapePrimitiveSpec : PrimitiveSpec
 {
     [JsonProperty("rect")]
     public double[]? Rect { get; init; }
@@ -106,19 +109,12 @@ internal sealed class RectPrimitiveSpec : PrimitiveSpec
     public string? Fill { get; init; }
 }
 
-internal sealed class EllipsePrimitiveSpec : PrimitiveSpec
+internal sealed class RectPrimitiveSpec : ShapePrimitiveSpec
 {
-    [JsonProperty("rect")]
-    public double[]? Rect { get; init; }
+}
 
-    [JsonProperty("stroke")]
-    public string? Stroke { get; init; }
-
-    [JsonProperty("strokeWidth")]
-    public double StrokeWidth { get; init; } = 1;
-
-    [JsonProperty("fill")]
-    public string? Fill { get; init; }
+internal sealed class EllipsePrimitiveSpec : ShapePrimitiveSpec
+{
 }
 
 internal sealed class LinePrimitiveSpec : PrimitiveSpec
