@@ -12,7 +12,6 @@ using Xunit;
 using static PdfGraphicLayers.Tests.PdfTool.EngineTestPdf;
 using PageCorner = PdfTool.PageCorner;
 using PdfApplyEngine = PdfTool.PdfApplyEngine;
-using Sharp = PdfSharp.Pdf;
 
 namespace PdfGraphicLayers.Tests.HostJobs
 {
@@ -150,7 +149,7 @@ namespace PdfGraphicLayers.Tests.HostJobs
 
             Assert.True(File.Exists(Path.Combine(_store, "a", id.Replace("/", "%2F") + ".layer.sys")));
             Assert.Equal(id, View("a"));
-            var annot = (Sharp.PdfDictionary)((Sharp.Advanced.PdfReference)Open(Pdf("out.pdf")).Pages[0].Elements.GetArray("/Annots").Elements[0]).Value;
+            var annot = Deref(Open(Pdf("out.pdf")).Pages[0].Elements.GetArray("/Annots").Elements[0]);
             Assert.Equal((100.0, 300.0), (annot.Elements.GetRectangle("/Rect").X1, annot.Elements.GetRectangle("/Rect").Y1));
 
             Run("move", "a", id, "NaN", "NaN");

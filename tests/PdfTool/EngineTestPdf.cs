@@ -82,6 +82,8 @@ namespace PdfGraphicLayers.Tests.PdfTool
         public static Sharp.PdfDocument Open(byte[] pdf) =>
             Sharp.IO.PdfReader.Open(new MemoryStream(pdf), Sharp.IO.PdfDocumentOpenMode.Import);
 
+        public static Sharp.PdfDictionary Deref(Sharp.PdfItem item) => (Sharp.PdfDictionary)((Sharp.Advanced.PdfReference)item).Value;
+
         /// <summary>
         /// pdftotext's text of one page.
         /// </summary>

@@ -224,8 +224,6 @@ namespace PdfGraphicLayers.Tests.PdfTool
         private static string[] AnnotationNames(byte[] pdf, int page) =>
             Open(pdf).Pages[page - 1].Elements.GetArray("/Annots")!.Elements.Select(a => Deref(a).Elements.GetString("/NM")).ToArray();
 
-        private static Sharp.PdfDictionary Deref(Sharp.PdfItem item) => (Sharp.PdfDictionary)((Sharp.Advanced.PdfReference)item).Value;
-
         /// <summary>
         /// The objects of one kind in a resource dictionary, such as its fonts.
         /// </summary>
