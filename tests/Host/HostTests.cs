@@ -42,7 +42,7 @@ namespace PdfGraphicLayers.Tests.HostJobs
         };
 
         private void Settings(params RuleSpec[] rules) =>
-            File.WriteAllText(Path.Combine(_store, Store.SettingsFile), RuleCollectionJson.Instance.SaveToJson(new RuleCollectionSpec { Rules = rules.ToList() }));
+            File.WriteAllText(Path.Combine(_store, Store.SettingsFile), RuleCollectionJson.Instance.SaveRulesToJson(rules));
 
         /// <summary>
         /// A document with one PDF, signed as each signature says (a .sig of that name by that signer).
