@@ -1,5 +1,4 @@
 // Stand-in for iText 7's font encodings and standard-font metrics: the standard encodings, glyph names and the standard fonts' widths.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

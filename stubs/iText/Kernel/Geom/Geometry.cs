@@ -55,7 +55,7 @@ namespace iText.Kernel.Geom
 
     public class Vector
     {
-        public const int I1 = 0, I2 = 1, I3 = 2;
+        public const int I1 = 0, I2 = 1;
 
         private readonly float[] _v;
 

@@ -1,5 +1,4 @@
 // Stand-in for iText 7's PdfReader, PdfWriter, PdfDocument, PdfPage and PdfResources, reading and saving through PDFsharp.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

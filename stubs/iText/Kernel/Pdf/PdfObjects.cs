@@ -2,10 +2,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Text;
 using Sharp = PdfSharp.Pdf;
 
 namespace iText.Kernel.Pdf
@@ -29,7 +27,7 @@ namespace iText.Kernel.Pdf
         public static readonly PdfName Annots = new PdfName("Annots"), AP = new PdfName("AP"), BaseFont = new PdfName("BaseFont"),
             BBox = new PdfName("BBox"), Contents = new PdfName("Contents"), CropBox = new PdfName("CropBox"),
             DescendantFonts = new PdfName("DescendantFonts"), Differences = new PdfName("Differences"), DW = new PdfName("DW"),
-            Encoding = new PdfName("Encoding"), ExtGState = new PdfName("ExtGState"), F = new PdfName("F"), Filter = new PdfName("Filter"),
+            Encoding = new PdfName("Encoding"), ExtGState = new PdfName("ExtGState"), F = new PdfName("F"),
             FirstChar = new PdfName("FirstChar"), Font = new PdfName("Font"), FontDescriptor = new PdfName("FontDescriptor"),
             Form = new PdfName("Form"), Matrix = new PdfName("Matrix"), MediaBox = new PdfName("MediaBox"), N = new PdfName("N"),
             NM = new PdfName("NM"), P = new PdfName("P"), Rect = new PdfName("Rect"), Resources = new PdfName("Resources"),

@@ -1,6 +1,5 @@
 // Stand-in for iText 7's PdfCanvasProcessor (iText.Kernel.Pdf.Canvas.Parser): runs content operators and raises text events.
 using System.Collections.Generic;
-using System.Linq;
 using iText.IO.Source;
 using iText.Kernel.Font;
 using iText.Kernel.Geom;
