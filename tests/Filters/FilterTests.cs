@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using PdfGraphicLayers.FilterGrammar;
 using PdfGraphicLayers.Models;
 using PdfGraphicLayers.Services;
+using PdfGraphicLayers.Tests.HostJobs;
 using PdfGraphicLayers.Tests.PdfTool;
 using Xunit;
 
@@ -86,20 +87,13 @@ namespace PdfGraphicLayers.Tests.Filters
                     File.WriteAllText(Path.Combine(folder, Store.DocumentFile), JsonConvert.SerializeObject(new { type, attributes = new { amount } }));
                 }
 
-                Assert.Contains("1 stamp(s) placed", View(store, "taken"));
-                Assert.Contains("0 stamp(s) placed", View(store, "left"));
+                Assert.Contains("1 stamp(s) placed", HostTests.RunHost(store, "view", "taken", Path.Combine(store, "taken.pdf")));
+                Assert.Contains("0 stamp(s) placed", HostTests.RunHost(store, "view", "left", Path.Combine(store, "left.pdf")));
             }
             finally
             {
                 Directory.Delete(store, true);
             }
-        }
-
-        private static string View(string store, string document)
-        {
-            var output = new StringWriter();
-            Assert.Equal(0, Host.Run(new[] { store, "view", document, Path.Combine(store, document + ".pdf") }, output));
-            return output.ToString();
         }
 
         [Theory]

@@ -69,10 +69,15 @@ namespace PdfGraphicLayers.Tests.HostJobs
             }));
         }
 
-        private string Run(params string[] args)
+        private string Run(params string[] args) => RunHost(_store, args);
+
+        /// <summary>
+        /// What the host client printed for a command over a store folder; the command must succeed.
+        /// </summary>
+        internal static string RunHost(string store, params string[] args)
         {
             var output = new StringWriter();
-            Assert.Equal(0, HostClient.Host.Run(args.Prepend(_store).ToArray(), output));
+            Assert.Equal(0, HostClient.Host.Run(args.Prepend(store).ToArray(), output));
             return output.ToString();
         }
 
