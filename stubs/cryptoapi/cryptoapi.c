@@ -183,6 +183,11 @@ BOOL CryptEnumProviderTypes(DWORD dwIndex, void *pdwReserved, DWORD dwFlags, DWO
     return 1;
 }
 
+BOOL CryptEnumProviderTypesA(DWORD dwIndex, void *pdwReserved, DWORD dwFlags, DWORD *pdwProvType, char *pszTypeName, DWORD *pcbTypeName)
+{
+    return CryptEnumProviderTypes(dwIndex, pdwReserved, dwFlags, pdwProvType, pszTypeName, pcbTypeName);
+}
+
 /* Only the type's default provider is served; there are no key containers to open. */
 BOOL CryptAcquireContext(HCRYPTPROV *phProv, const char *pszContainer, const char *pszProvider, DWORD dwProvType, DWORD dwFlags)
 {
@@ -200,6 +205,11 @@ BOOL CryptAcquireContext(HCRYPTPROV *phProv, const char *pszContainer, const cha
         }
     }
     return fail(NTE_PROV_TYPE_NOT_DEF);
+}
+
+BOOL CryptAcquireContextA(HCRYPTPROV *phProv, const char *pszContainer, const char *pszProvider, DWORD dwProvType, DWORD dwFlags)
+{
+    return CryptAcquireContext(phProv, pszContainer, pszProvider, dwProvType, dwFlags);
 }
 
 BOOL CryptGetProvParam(HCRYPTPROV hProv, DWORD dwParam, unsigned char *pbData, DWORD *pdwDataLen, DWORD dwFlags)
