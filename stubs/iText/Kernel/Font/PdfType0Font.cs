@@ -84,14 +84,12 @@ namespace iText.Kernel.Font
             Rewrite();
         }
 
-        /// <summary>The descriptor must be indirect; the parts are put again so their holders keep references.</summary>
+        /// <summary>A font descriptor must be indirect; making each holder indirect turns the parts it holds into references.</summary>
         internal override void MakeIndirect(PdfDocument document)
         {
             if (fontDictionary.IsIndirect()) return;
             _descriptor.MakeIndirect(document);
-            _cidFont.Put(PdfName.FontDescriptor, _descriptor);
             _cidFont.MakeIndirect(document);
-            fontDictionary.Put(PdfName.DescendantFonts, new PdfArray(new PdfObject[] { _cidFont }));
             base.MakeIndirect(document);
         }
 
