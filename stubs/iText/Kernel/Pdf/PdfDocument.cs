@@ -33,7 +33,6 @@ namespace iText.Kernel.Pdf
         internal readonly Sharp.PdfDocument SharpDoc;
         private readonly PdfReader _reader;
         private readonly PdfWriter _writer;
-        private readonly Dictionary<Sharp.PdfPage, PdfPage> _pages = new Dictionary<Sharp.PdfPage, PdfPage>();
 
         /// <summary>Reads the document for reading only; Close saves nothing.</summary>
         public PdfDocument(PdfReader reader) : this(reader, null) { }
@@ -51,17 +50,8 @@ namespace iText.Kernel.Pdf
 
         public int GetNumberOfPages() => SharpDoc.PageCount;
 
-        /// <summary>1-based, as iText counts pages.</summary>
-        public PdfPage GetPage(int pageNumber)
-        {
-            Sharp.PdfPage page = SharpDoc.Pages[pageNumber - 1];
-            if (!_pages.TryGetValue(page, out PdfPage wrapper))
-            {
-                wrapper = new PdfPage(this, page);
-                _pages[page] = wrapper;
-            }
-            return wrapper;
-        }
+        /// <summary>1-based, as iText counts pages; a page holds nothing but its dictionary, whose wrapper is shared.</summary>
+        public PdfPage GetPage(int pageNumber) => new PdfPage(this, SharpDoc.Pages[pageNumber - 1]);
 
         public void Close()
         {
