@@ -118,8 +118,6 @@ namespace iText.Kernel.Pdf
             ? System.Text.Encoding.BigEndianUnicode.GetString(_bytes, 2, _bytes.Length - 2)
             : new string(_bytes.Select(b => (char)b).ToArray());
 
-        public override string ToString() => ToUnicodeString();
-
         internal override Sharp.PdfItem ToSharp() =>
             new Sharp.PdfString(new string(_bytes.Select(b => (char)b).ToArray()), Sharp.PdfStringEncoding.RawEncoding);
     }
