@@ -21,15 +21,15 @@ namespace iText.Kernel.Font
             bytes.Select((b, i) => ((int)b, i, 1));
 
         /// <summary>A code's advance in thousandths of the font size.</summary>
-        internal virtual double CodeWidth(int code) => 0;
+        internal abstract double CodeWidth(int code);
 
         /// <summary>The text a code shows.</summary>
         internal virtual string CodeText(int code) => ((char)code).ToString();
 
         /// <summary>Ascent and descent in thousandths of the font size.</summary>
-        internal virtual double AscentUnits => 718;
+        internal abstract double AscentUnits { get; }
 
-        internal virtual double DescentUnits => -207;
+        internal abstract double DescentUnits { get; }
     }
 
     public static partial class PdfFontFactory
