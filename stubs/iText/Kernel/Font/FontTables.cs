@@ -83,7 +83,8 @@ namespace iText.Kernel.Font
         {
             // The oblique Helvetica faces have the upright ones' widths.
             if (!Standard.TryGetValue(baseFont.Replace("Oblique", string.Empty), out int[] widths)) widths = Helvetica;
-            int code = c >= 0x80 && c < 0xA0 ? -1 : c < 0x100 ? c : WinAnsiHigh.IndexOf(c) + 0x80;
+            int high = WinAnsiHigh.IndexOf(c);
+            int code = c >= 0x80 && c < 0xA0 ? -1 : c < 0x100 ? c : high < 0 ? -1 : high + 0x80;
             return code >= 32 && code < 256 && widths[code - 32] > 0 ? widths[code - 32] : widths[0];
         }
 
