@@ -7,8 +7,7 @@ namespace Ascon.Pilot.SDK.Automation
 {
     public enum TriggerType
     {
-        Manual,
-        ObjectChanged
+        Manual
     }
 
     public interface IAutomationBackend
@@ -26,7 +25,6 @@ namespace Ascon.Pilot.SDK.Automation
     public interface IAutomationActivity
     {
         string Name { get; }
-        Task RunAsync(IObjectModifier modifier, IAutomationBackend backend, IAutomationEventContext context, TriggerType triggerType);
     }
 
     public abstract class AutomationActivity : IAutomationActivity

@@ -65,9 +65,6 @@ namespace Ascon.Pilot.SDK
     /// </summary>
     public interface ISettingsFeature2
     {
-        string Key { get; }
-        string Title { get; }
-        bool IsValid(string settingsItemValue);
         void SetValueProvider(ISettingValueProvider settingValueProvider);
     }
 
