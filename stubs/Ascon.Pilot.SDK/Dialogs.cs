@@ -23,18 +23,15 @@ namespace Ascon.Pilot.SDK
         IEnumerable<IDataObject> ShowElementBookDialog(string configuration, string key, DialogOptions options);
     }
 
+    /// <summary>
+    /// No dialog of the host stand-in reads the options, so they are not kept.
+    /// </summary>
     public sealed class DialogOptions
     {
-        public string Caption { get; private set; }
-        public string OkButtonCaption { get; private set; }
-        public bool AllowMultiSelect { get; private set; }
-        public bool AllowChecking { get; private set; }
-        public IEnumerable<object> CheckedNodes { get; private set; }
-
-        public DialogOptions WithCaption(string caption) { Caption = caption; return this; }
-        public DialogOptions WithOkButtonCaption(string caption) { OkButtonCaption = caption; return this; }
-        public DialogOptions WithAllowMultiSelect(bool allow) { AllowMultiSelect = allow; return this; }
-        public DialogOptions WithAllowChecking(bool allow) { AllowChecking = allow; return this; }
-        public DialogOptions WithCheckedNodes(IEnumerable<object> nodes) { CheckedNodes = nodes; return this; }
+        public DialogOptions WithCaption(string caption) => this;
+        public DialogOptions WithOkButtonCaption(string caption) => this;
+        public DialogOptions WithAllowMultiSelect(bool allow) => this;
+        public DialogOptions WithAllowChecking(bool allow) => this;
+        public DialogOptions WithCheckedNodes(IEnumerable<object> nodes) => this;
     }
 }
