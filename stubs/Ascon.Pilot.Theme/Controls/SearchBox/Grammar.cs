@@ -8,7 +8,6 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
 {
     public enum TermOccur
     {
-        Must,
         MustNot
     }
 
@@ -63,18 +62,11 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
     public interface IToken
     {
         string Alias { get; }
-        string SerializationAlias { get; }
-        string Hint { get; }
         bool IsTerminal { get; }
-        TokenContext Context { get; }
     }
 
     public interface IArgumentToken : IToken
     {
-        string Value { get; }
-        bool AllowCustomValues { get; }
-        string InvalidValueMessage { get; }
-        IArgumentToken Parse(string expressionString, ISearchExpressionContext items);
     }
 
     public abstract class TokenBase : IToken
@@ -212,7 +204,6 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.Grammar
     public interface ISearchExpressionContext
     {
         ISearchExpressionFactory SearchExpressionFactory { get; }
-        ISearchExpressionContext InvariantCultureContext { get; }
         bool IsInvariantCulture { get; }
         IEnumerable<IPresetItem> GetPresetItems(IToken target);
         IList<IToken> ValidateNextTokens(ISearchExpression expression, IToken token, IList<IToken> nextTokens);
