@@ -12,12 +12,5 @@ namespace Ascon.Pilot.Theme.Controls
 
     public interface IToolbarButtonItem
     {
-        string Name { get; }
-        string Header { get; }
-        string Hint { get; }
-        /// <summary>
-        /// SVG bytes.
-        /// </summary>
-        byte[] Icon { get; }
     }
 }
