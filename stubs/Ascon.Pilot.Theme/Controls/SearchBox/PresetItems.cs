@@ -17,22 +17,21 @@ namespace Ascon.Pilot.Theme.Controls.SearchBox.PresetItems
 
     public class PresetItem : IPresetItem
     {
+        /// <summary>
+        /// The hint and the deleted mark are taken but not kept: nothing here shows them.
+        /// </summary>
         public PresetItem(string value, string displayValue, string description = null, string hint = null, bool isValid = true, bool isDeleted = false)
         {
             Value = value;
             DisplayValue = displayValue;
             Description = description;
-            Hint = hint;
             IsValid = isValid;
-            IsDeleted = isDeleted;
         }
 
         public string Value { get; }
         public string DisplayValue { get; }
         public string Description { get; }
-        public string Hint { get; }
         public bool IsValid { get; }
-        public bool IsDeleted { get; }
         public string Tooltip { get; set; }
         public int Sort { get; set; }
         /// <summary>
