@@ -71,7 +71,7 @@ namespace PdfGraphicLayers.Tests.PdfTool
         [InlineData("QQA=#3", true, "QQA=")]
         [InlineData("QQA=#3.1", true, "QQA=")]
         [InlineData("QQA=", false, "")]
-        [InlineData("#3", false, "")]
+        [InlineData("#3", true, "")]
         public void InstanceNamesLoseTheirPlacementSuffix(string instance, bool ok, string overlay)
         {
             Assert.Equal(ok, PdfApplyEngine.TryGetOverlayName(instance, out string name));

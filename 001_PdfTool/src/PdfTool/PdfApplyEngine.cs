@@ -19,7 +19,7 @@ public static class PdfApplyEngine
 {
     // Base64 never holds '#', so the suffix "#<page>" or "#<page>.<k>" can always be told apart
     // from the overlay name before it.
-    private static readonly Regex InstanceName = new Regex(@"^(.+)#\d+(\.\d+)?$", RegexOptions.CultureInvariant);
+    private static readonly Regex InstanceName = new Regex(@"^(.*)#\d+(\.\d+)?$", RegexOptions.CultureInvariant);
 
     public static void ApplyJson(Stream input, Stream output, string json, bool flatten)
     {
