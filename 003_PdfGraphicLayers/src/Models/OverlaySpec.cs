@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using PdfGraphicLayers.Infrastructure;
 
 namespace PdfGraphicLayers.Models
@@ -23,8 +24,12 @@ namespace PdfGraphicLayers.Models
         private PlacementSpec _placement = new PlacementSpec();
         public PlacementSpec Placement { get { return _placement; } set { Set(ref _placement, value ?? new PlacementSpec()); } }
 
-        private List<PrimitiveSpec> _primitives = new List<PrimitiveSpec>();
-        public List<PrimitiveSpec> Primitives { get { return _primitives; } set { Set(ref _primitives, value ?? new List<PrimitiveSpec>()); } }
+        private IList<PrimitiveSpec> _primitives = new ObservableCollection<PrimitiveSpec>();
+        /// <summary>
+        /// Kept as an observable collection, so the editor's list follows added and removed
+        /// primitives.
+        /// </summary>
+        public IList<PrimitiveSpec> Primitives { get { return _primitives; } set { Set(ref _primitives, new ObservableCollection<PrimitiveSpec>(value ?? new List<PrimitiveSpec>())); } }
     }
 
     /// <summary>

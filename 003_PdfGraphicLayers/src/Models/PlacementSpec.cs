@@ -57,7 +57,13 @@ namespace PdfGraphicLayers.Models
         public Dictionary<string, double[]> Overrides { get { return _overrides; } set { Set(ref _overrides, value ?? new Dictionary<string, double[]>()); } }
 
         private double[] _fromPrevious = new double[2];
-        public double[] FromPrevious { get { return _fromPrevious; } set { Set(ref _fromPrevious, SpecArrays.Normalize2(value)); } }
+        public double[] FromPrevious { get { return _fromPrevious; } set { if (Set(ref _fromPrevious, SpecArrays.Normalize2(value))) { OnPropertyChanged(nameof(FromPreviousX)); OnPropertyChanged(nameof(FromPreviousY)); } } }
+
+        [JsonIgnore]
+        public double FromPreviousX { get { return SpecArrays.Get2(FromPrevious, 0); } set { FromPrevious = SpecArrays.With2(FromPrevious, 0, value); } }
+
+        [JsonIgnore]
+        public double FromPreviousY { get { return SpecArrays.Get2(FromPrevious, 1); } set { FromPrevious = SpecArrays.With2(FromPrevious, 1, value); } }
 
         private int _wrapAfter;
         /// <summary>
@@ -66,6 +72,12 @@ namespace PdfGraphicLayers.Models
         public int WrapAfter { get { return _wrapAfter; } set { Set(ref _wrapAfter, value < 0 ? 0 : value); } }
 
         private double[] _fromPreviousWrap = new double[2];
-        public double[] FromPreviousWrap { get { return _fromPreviousWrap; } set { Set(ref _fromPreviousWrap, SpecArrays.Normalize2(value)); } }
+        public double[] FromPreviousWrap { get { return _fromPreviousWrap; } set { if (Set(ref _fromPreviousWrap, SpecArrays.Normalize2(value))) { OnPropertyChanged(nameof(FromPreviousWrapX)); OnPropertyChanged(nameof(FromPreviousWrapY)); } } }
+
+        [JsonIgnore]
+        public double FromPreviousWrapX { get { return SpecArrays.Get2(FromPreviousWrap, 0); } set { FromPreviousWrap = SpecArrays.With2(FromPreviousWrap, 0, value); } }
+
+        [JsonIgnore]
+        public double FromPreviousWrapY { get { return SpecArrays.Get2(FromPreviousWrap, 1); } set { FromPreviousWrap = SpecArrays.With2(FromPreviousWrap, 1, value); } }
     }
 }

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using PdfTool;
 
 namespace PdfGraphicLayers.Models
@@ -14,7 +15,10 @@ namespace PdfGraphicLayers.Models
         public string Value { get { return _value; } set { Set(ref _value, value ?? string.Empty); } }
 
         private double[] _position = new double[2];
-        public double[] Position { get { return _position; } set { Set(ref _position, SpecArrays.Normalize2(value)); } }
+        public double[] Position { get { return _position; } set { if (Set(ref _position, SpecArrays.Normalize2(value))) { OnPropertyChanged("X"); OnPropertyChanged("Y"); } } }
+
+        [JsonIgnore] public double X { get { return SpecArrays.Get2(Position, 0); } set { var v = SpecArrays.With2(Position, 0, value); if (v != Position) Position = v; } }
+        [JsonIgnore] public double Y { get { return SpecArrays.Get2(Position, 1); } set { var v = SpecArrays.With2(Position, 1, value); if (v != Position) Position = v; } }
 
         private string _font = FontRegistry.DefaultFont;
         /// <summary>
