@@ -141,6 +141,20 @@ namespace PdfGraphicLayers.Tests.Filters
         }
 
         [Fact]
+        public void ElementBookDialogFindsTheTypeThatHasTheAttribute()
+        {
+            var repository = Repository();
+            repository.Types[1].Attributes.Add(Attribute("book", "Справочник", AttributeType.ElementBook, "{\"description\":{\"allowMultiSelect\":true}}"));
+            var context = new FilterSearchExpressionContext(repository, new AttributeFormatParser(), new DialogService(TextWriter.Null));
+            var token = context.Parse("атрибут: Справочник " + Draft).Tokens.Last();
+
+            var item = (PresetItem)Assert.Single(context.GetPresetItems(token));
+
+            // The host's dialog is cancelled, so the token is left as it is.
+            Assert.Null(item.Command((TokenBase)token));
+        }
+
+        [Fact]
         public void DatePartsSuggestYearsMonthsDaysAndPeriods()
         {
             var year = DateTime.Today.Year;

@@ -385,12 +385,12 @@ namespace PdfGraphicLayers.FilterGrammar
                 var parentAttributeName = inheritedAttrParts[1];
                 // Only the first pair whose attribute configuration parses with a description is
                 // used.
-                attributeTypePair = GetSearchBrowsableTypes().Where(t => t.Id.Equals(parentType)).Select(t => new Tuple<IAttribute, IType>(t.Attributes?.FirstOrDefault(a => a.Name == parentAttributeName), t)).FirstOrDefault(pair => ParseElementBookConfiguration(pair.Item1.Configuration2())?.Description != null);
+                attributeTypePair = GetSearchBrowsableTypes().Where(t => t.Id.Equals(parentType)).Select(t => new Tuple<IAttribute, IType>(t.Attributes?.FirstOrDefault(a => a.Name == parentAttributeName), t)).FirstOrDefault(pair => pair.Item1 != null && ParseElementBookConfiguration(pair.Item1.Configuration2())?.Description != null);
             }
             else
             {
                 var specifiedAttributeTitle = target.Context["AttributeTitle"].Value as string;
-                attributeTypePair = typeList.Select(t => new Tuple<IAttribute, IType>(t.Attributes?.FirstOrDefault(a => a.Name == specifiedAttributeName && a.Title == specifiedAttributeTitle), t)).FirstOrDefault(pair => ParseElementBookConfiguration(pair.Item1.Configuration2())?.Description != null);
+                attributeTypePair = typeList.Select(t => new Tuple<IAttribute, IType>(t.Attributes?.FirstOrDefault(a => a.Name == specifiedAttributeName && a.Title == specifiedAttributeTitle), t)).FirstOrDefault(pair => pair.Item1 != null && ParseElementBookConfiguration(pair.Item1.Configuration2())?.Description != null);
             }
 
             if (attributeTypePair == null)
