@@ -702,7 +702,7 @@ namespace PdfGraphicLayers.ViewModels
 			if (!Rules.Any(r => string.Equals(r.Name, desiredName, StringComparison.OrdinalIgnoreCase)))
 				return desiredName;
 
-			var template = desiredName + " ({0})";
+			var template = desiredName.Replace("{", "{{").Replace("}", "}}") + " ({0})";
 			var index = 1;
 			while (true)
 			{
