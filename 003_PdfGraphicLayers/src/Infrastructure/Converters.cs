@@ -165,8 +165,8 @@ namespace PdfGraphicLayers.Infrastructure
             // Nullable enum targets are unwrapped so Enum.Parse receives the enum type itself.
             if (u != null) t = u;
 
-            // Enum.Parse here is case-sensitive and throws when parameter is not a member name.
-            return Enum.Parse(t, parameter.ToString());
+            // Enum.Parse here ignores case, as Convert does, and throws when parameter is not a member name.
+            return Enum.Parse(t, parameter.ToString(), true);
         }
     }
 
