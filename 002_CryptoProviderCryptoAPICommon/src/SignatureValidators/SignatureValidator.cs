@@ -28,11 +28,11 @@ namespace CryptoProvider.CryptoAPI.Common.SignatureValidators
 
         protected bool CheckCertificate(X509Certificate certificate, bool ignoreTimeValid, out string message)
         {
-            X509Certificate2 chainCertificate = new X509Certificate2(certificate);
+            using X509Certificate2 chainCertificate = new X509Certificate2(certificate);
 
             // First pass checks chain structure only, tolerating unknown roots, expired
             // certificates and skipping revocation.
-            X509Chain chain = new X509Chain
+            using X509Chain chain = new X509Chain
             {
                 ChainPolicy =
                 {
