@@ -75,10 +75,7 @@ namespace PdfTool
                 // A box counts as handled only if one of its glyphs was hidden and none of its
                 // glyphs was blocked; a box with no glyphs under it is returned as well.
                 return markerBoxes
-                    .Where(delegate (Rectangle _, int i)
-                    {
-                        return !scan.IsHidden(i);
-                    })
+                    .Where((_, i) => !scan.IsHidden(i))
                     .ToList();
             }
             catch (Exception)
@@ -116,13 +113,7 @@ namespace PdfTool
                 // A glyph lies in a box when its list of box indexes is not empty.
                 get
                 {
-                    return Strings.Any(delegate(ShownString s)
-                    {
-                        return s.Glyphs.Any(delegate((GlyphRecord, List<int>) g)
-                        {
-                            return g.Item2.Count > 0;
-                        });
-                    });
+                    return Strings.Any(s => s.Glyphs.Any(g => g.Boxes.Count > 0));
                 }
             }
 
@@ -141,10 +132,7 @@ namespace PdfTool
                 {
                     if (ReferenceEquals(Strings[index].Font, missingFontStandIn)) { return false; }
 
-                    IEnumerable<byte> drawn = Strings[index].Glyphs.SelectMany(delegate ((GlyphRecord, List<int>) g)
-                    {
-                        return g.Item1.Code;
-                    });
+                    IEnumerable<byte> drawn = Strings[index].Glyphs.SelectMany(g => g.Glyph.Code);
                     // Splitting re-emits the drawn code bytes as hex strings, so those bytes must
                     // be exactly the operand bytes or the text would change.
                     if (!drawn.SequenceEqual(shown[index].GetValueBytes())) { return false; }
@@ -171,11 +159,11 @@ namespace PdfTool
                 }
 
                 // The first glyph's render mode is used for every visible run and restored at the end.
-                int renderMode = Strings.Count > 0 && Strings[0].Glyphs.Count > 0 ? Strings[0].Glyphs[0].Item1.RenderMode
+                int renderMode = Strings.Count > 0 && Strings[0].Glyphs.Count > 0 ? Strings[0].Glyphs[0].Glyph.RenderMode
                                                                                    : 0;
                 // The hidden mode keeps clipping when the original mode clips, so a clip path
                 // still covers the same area.
-                int hiddenMode = TextMarkerHider.HiddenModeFor(renderMode);
+                int hiddenMode = HiddenModeFor(renderMode);
 
                 // Consecutive glyphs sharing a hidden state go into one TJ array; numbers in a TJ
                 // array are kept as spacing.
@@ -206,8 +194,8 @@ namespace PdfTool
 
                 // The content starts out assumed to be in the visible mode, so a Tr is only
                 // written at the first hidden glyph and at each later change of state.
-                bool currentMode = false;
-                int s0 = 0;
+                bool hidingNow = false;
+                int stringIndex = 0;
 
                 foreach (PdfObject operand in ShownOperands())
                 {
@@ -222,25 +210,25 @@ namespace PdfTool
 
                     // Strings line up with the string operands in order, as CanBeSplit has
                     // checked.
-                    foreach ((GlyphRecord, List<int>) glyph in Strings[s0].Glyphs)
+                    foreach ((GlyphRecord Glyph, List<int> Boxes) glyph in Strings[stringIndex].Glyphs)
                     {
-                        if (glyph.Item1.Hidden != currentMode)
+                        if (glyph.Glyph.Hidden != hidingNow)
                         {
                             // Tr cannot change inside a TJ array, so the array is closed before
                             // each mode switch.
                             FlushArray();
-                            sb.Append(glyph.Item1.Hidden ? hiddenMode : renderMode).Append(" Tr\n");
-                            currentMode = glyph.Item1.Hidden;
+                            sb.Append(glyph.Glyph.Hidden ? hiddenMode : renderMode).Append(" Tr\n");
+                            hidingNow = glyph.Glyph.Hidden;
                         }
-                        run.AddRange(glyph.Item1.Code);
+                        run.AddRange(glyph.Glyph.Code);
                     }
-                    s0++;
+                    stringIndex++;
                 }
 
                 FlushArray();
                 // If the last glyph was hidden, the original mode is set again so the operators
                 // that follow keep drawing as before.
-                if (currentMode) { sb.Append(renderMode).Append(" Tr\n"); }
+                if (hidingNow) { sb.Append(renderMode).Append(" Tr\n"); }
                 return sb.ToString();
             }
 
@@ -354,9 +342,7 @@ namespace PdfTool
                     // bytes from the previous end up to this point are that operator and its
                     // operands.
                     int end = checked((int)tokens.GetPosition());
-                    TextOperatorEdit model;
-
-                    if (edits.TryGetValue(index, out model))
+                    if (edits.TryGetValue(index, out TextOperatorEdit model))
                     {
                         // The parser puts the operator last in the operand list; if it differs
                         // from the scanned one, the numbering has drifted and the splice stops.
@@ -407,7 +393,7 @@ namespace PdfTool
 
             TextSink sink = new TextSink
             {
-                Target = delegate (TextRenderInfo info)
+                Target = info =>
                 {
                     foreach (TextRenderInfo cri in info.GetCharacterRenderInfos())
                     {
@@ -470,8 +456,7 @@ namespace PdfTool
             {
                 if (type == EventType.RENDER_TEXT)
                 {
-                    Action<TextRenderInfo> target = this.Target;
-                    if (target != null) { target((TextRenderInfo)data); }
+                    Target?.Invoke((TextRenderInfo)data);
                 }
             }
 
@@ -537,36 +522,27 @@ namespace PdfTool
                 // copied unchanged.
                 if (made == null || !made.HidesAnything) { return; }
 
-                List<(GlyphRecord, List<int>)> covered = made.Strings
-                    .SelectMany(delegate (ShownString s)
-                    {
-                        return s.Glyphs;
-                    })
-                    .Where(delegate ((GlyphRecord, List<int>) g)
-                    {
-                        return g.Item2.Count > 0;
-                    })
+                List<(GlyphRecord Glyph, List<int> Boxes)> covered = made.Strings
+                    .SelectMany(s => s.Glyphs)
+                    .Where(g => g.Boxes.Count > 0)
                     .ToList();
 
                 // When an operator cannot be split, its covered glyphs stay visible and their
                 // boxes are marked blocked, so the caller covers them.
                 if (!made.CanBeSplit(MissingFontStandIn))
                 {
-                    foreach (int box in covered.SelectMany(delegate (ValueTuple<GlyphRecord, List<int>> g)
-                    {
-                        return g.Item2;
-                    }))
+                    foreach (int box in covered.SelectMany(g => g.Boxes))
                     {
                         Result.HasBlockedGlyph[box] = true;
                     }
                     return;
                 }
 
-                foreach ((GlyphRecord, List<int>) glyph in covered)
+                foreach ((GlyphRecord Glyph, List<int> Boxes) glyph in covered)
                 {
-                    glyph.Item1.Hidden = true;
+                    glyph.Glyph.Hidden = true;
 
-                    foreach (int box in glyph.Item2)
+                    foreach (int box in glyph.Boxes)
                     {
                         Result.HasHiddenGlyph[box] = true;
                     }
@@ -642,7 +618,7 @@ namespace PdfTool
 
             public PdfFont Font { get; }
 
-            public readonly List<(GlyphRecord, List<int>)> Glyphs = new List<(GlyphRecord, List<int>)>();
+            public readonly List<(GlyphRecord Glyph, List<int> Boxes)> Glyphs = new List<(GlyphRecord Glyph, List<int> Boxes)>();
         }
     }
 }
