@@ -56,7 +56,7 @@ namespace PdfGraphicLayers
 
         public static string ReadSettingValue(IPersonalSettings personalSettings)
         {
-            return personalSettings.GetCommonSettingValue("GraphicLayerSettings-D6FFED45-F584-41A3-A567-64A7213409C5").FirstOrDefault(x => !string.IsNullOrEmpty(x));
+            return personalSettings.GetCommonSettingValue(PdfGraphicLayers.FEATURE_KEY).FirstOrDefault(x => !string.IsNullOrEmpty(x));
         }
 
         public static bool CanInject(IDataObject document)
@@ -123,15 +123,15 @@ namespace PdfGraphicLayers
 
         private static bool IsPositionOfLayerIn(IFile file, ISet<string> overlayNames)
         {
-            if (!file.Name.EndsWith(".layer.sys", StringComparison.Ordinal))
+            if (!file.Name.EndsWith(PdfGraphicLayers.STAMP_POSITION_FILE_EXT, StringComparison.Ordinal))
                 return false;
-            return PdfTool.PdfApplyEngine.TryGetOverlayName(file.Name.Substring(0, file.Name.Length - ".layer.sys".Length), out var overlayName)
+            return PdfTool.PdfApplyEngine.TryGetOverlayName(file.Name.Substring(0, file.Name.Length - PdfGraphicLayers.STAMP_POSITION_FILE_EXT.Length), out var overlayName)
                    && overlayNames.Contains(overlayName);
         }
 
         private static IFile GetPdfFile(IDataObject document)
         {
-            return document.ActualFileSnapshot?.Files.FirstOrDefault(x => x.Name.EndsWith(".pdf", StringComparison.InvariantCultureIgnoreCase));
+            return document.ActualFileSnapshot?.Files.FirstOrDefault(x => x.Name.EndsWith(StampApplier.PDF_EXTENSION, StringComparison.InvariantCultureIgnoreCase));
         }
 
         private static bool IsSigned(IDataObject document)

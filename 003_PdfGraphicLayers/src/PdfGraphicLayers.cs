@@ -38,10 +38,6 @@ namespace PdfGraphicLayers
         private readonly LayersInjector _injector;
         private ISettingValueProvider _settingValueProvider;
 
-        /// <summary>
-        /// The StampApplier reads these files with a literal ".layer.sys", so changing this value
-        /// alone would split writing and reading apart.
-        /// </summary>
         public const string STAMP_POSITION_FILE_EXT = ".layer.sys";
         public const string FEATURE_KEY = "GraphicLayerSettings-D6FFED45-F584-41A3-A567-64A7213409C5";
         public const string CLEAR_STAMP_POSITIONS_MENU_ITEM = "miClearStampPositions";

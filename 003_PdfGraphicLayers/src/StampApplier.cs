@@ -235,7 +235,7 @@ namespace PdfGraphicLayers
             dict["$ServerUrl"] = GetServerUri(clientInfo.ConnectionString);
             // This is a placeholder that PdfApplyEngine fills per page, because the parser cannot
             // know page numbers.
-            dict["$PageNumber"] = "%pdftool_page_number%";
+            dict["$PageNumber"] = pdftool.Const.PAGE_NUMBER_PLACEHOLDER;
             if (certInfo != null)
             {
                 dict["Signature.Role"] = certInfo.Role;
@@ -270,11 +270,11 @@ namespace PdfGraphicLayers
             // A prefix match also picks up files of primitives inside the overlay. The suffix is
             // removed so the key is the rest of the file name, for example "<name>X.layer.sys"
             // gives key "<name>X".
-            var layerFiles = filesSnapshot.Files.Where(x => x.Name.StartsWith(overlay.Name) && x.Name.EndsWith(".layer.sys")).ToList();
+            var layerFiles = filesSnapshot.Files.Where(x => x.Name.StartsWith(overlay.Name) && x.Name.EndsWith(PdfGraphicLayers.STAMP_POSITION_FILE_EXT)).ToList();
             var overrides = new Dictionary<string, double[]>();
             foreach (var layerFile in layerFiles)
             {
-                var primitiveId = layerFile.Name.Substring(0, layerFile.Name.Length - ".layer.sys".Length);
+                var primitiveId = layerFile.Name.Substring(0, layerFile.Name.Length - PdfGraphicLayers.STAMP_POSITION_FILE_EXT.Length);
                 using (var stream = fileProvider.OpenRead(layerFile))
                 {
                     var pos = StampPositionSerializer.DeserializeFromStream(stream);

@@ -24,7 +24,7 @@ namespace PdfGraphicLayers
 
             // Takes the first file ending in .pdf in any letter case; other PDFs in the snapshot
             // are ignored.
-            var file = snapshot.Files.FirstOrDefault(x => x.Name.EndsWith(".pdf", System.StringComparison.InvariantCultureIgnoreCase));
+            var file = snapshot.Files.FirstOrDefault(x => x.Name.EndsWith(StampApplier.PDF_EXTENSION, StringComparison.InvariantCultureIgnoreCase));
             if (file == null)
                 throw new InvalidOperationException(
                     "Document " + document.DisplayName + " does not contain PDF files");

@@ -594,7 +594,7 @@ namespace PdfGraphicLayers.ViewModels
 
 				// A unique temp name keeps repeated runs from overwriting a PDF that is still open
 				// in a viewer.
-				var tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+				var tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + StampApplier.PDF_EXTENSION);
 
 				using (var fs = File.Create(tempPath))
 					output.CopyTo(fs);
