@@ -53,7 +53,7 @@ namespace PdfGraphicLayers
                     continue;
                 // The id must parse as a Guid; a malformed id throws here and the catch below
                 // drops just this request.
-                var sigFile = filesSnapshot.Files.FirstOrDefault(x => x.Id.Equals(System.Guid.Parse(signFileId)) &&
+                var sigFile = filesSnapshot.Files.FirstOrDefault(x => x.Id.Equals(Guid.Parse(signFileId)) &&
                     x.Name.EndsWith(SIG_EXTENSION));
                 if (sigFile == null)
                     continue;
@@ -78,7 +78,7 @@ namespace PdfGraphicLayers
                         {
                             var organisationUnit = _repository.GetOrganisationUnit(sr.PositionId);
 
-                            var tupleValue = TryGetTimestampInfo(signer);
+                            var timestampInfo = TryGetTimestampInfo(signer);
                             var certificateInfo = new CertificateInfo
                             {
                                 Id = signFileId,
@@ -86,9 +86,9 @@ namespace PdfGraphicLayers
                                 Position = organisationUnit?.Title,
                                 Subject = cert.Subject,
                                 Thumbprint = cert.Thumbprint,
-                                ValidFrom = (tupleValue?.Item2.NotBefore ?? cert.NotBefore).ToLocalTime(),
-                                ValidTo = (tupleValue?.Item2.NotAfter ?? cert.NotAfter).ToLocalTime(),
-                                Timestamp = tupleValue?.Item1.TimeStampInfo.GenTime.ToLocalTime(),
+                                ValidFrom = (timestampInfo?.timeStampCertificate.NotBefore ?? cert.NotBefore).ToLocalTime(),
+                                ValidTo = (timestampInfo?.timeStampCertificate.NotAfter ?? cert.NotAfter).ToLocalTime(),
+                                Timestamp = timestampInfo?.timeStampToken.TimeStampInfo.GenTime.ToLocalTime(),
                                 SignDate = Asn1Helper.GetSignDate(signer)?.ToLocalTime()
                             };
 
@@ -139,8 +139,8 @@ namespace PdfGraphicLayers
                 if (timestampToken == null)
                     return null;
 
-                var timestampCertificate = Asn1Helper.GetTimeStampCertificate(timestampToken, out var certificateChains);
-                return timestampCertificate == null ? ((Org.BouncyCastle.Tsp.TimeStampToken, Org.BouncyCastle.X509.X509Certificate)?)null : (timestampToken, timestampCertificate);
+                var timestampCertificate = Asn1Helper.GetTimeStampCertificate(timestampToken, out _);
+                return timestampCertificate == null ? null : (timestampToken, timestampCertificate);
             }
             catch
             {
@@ -155,7 +155,7 @@ namespace PdfGraphicLayers
         {
             using (var sr = new StreamReader(stream))
             {
-                return System.Convert.FromBase64String(sr.ReadToEnd());
+                return Convert.FromBase64String(sr.ReadToEnd());
             }
         }
     }
