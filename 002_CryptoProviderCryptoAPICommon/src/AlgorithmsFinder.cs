@@ -147,8 +147,7 @@ namespace CryptoProvider.CryptoAPI.Common
             }
 
             CRYPT_OID_INFO info = Marshal.PtrToStructure<CRYPT_OID_INFO>(pInfo);
-            string oid = Marshal.PtrToStringAnsi(info.pszOID);
-            return oid;
+            return Marshal.PtrToStringAnsi(info.pszOID);
         }
 
 

@@ -98,7 +98,7 @@ namespace CryptoProvider.CryptoAPI.Common
             // The value is stored as a DER BMPString, the only form DecodeCommentAttribute reads
             // back.
             byte[] raw = new DerBmpString(value).GetDerEncoded();
-            AsnEncodedData data = new AsnEncodedData(new Oid(COMMENT_OID), raw);
+            AsnEncodedData data = new AsnEncodedData(oid, raw);
 
             return new CryptographicAttributeObject(oid, new AsnEncodedDataCollection(data));
         }
@@ -226,10 +226,9 @@ namespace CryptoProvider.CryptoAPI.Common
         private static CadesLevel GetCadesType(SignerInformation signerInfo, bool isSelfSignedCertificate)
         {
             CadesLevel level = CadesLevel.CadesBes;
-            bool isAllow = true;
 
             var policyIndicator = signerInfo.SignedAttributes?.GetAll(PkcsObjectIdentifiers.IdAAEtsSigPolicyID);
-            bool isEpes = isAllow && (policyIndicator?.Count > 0);
+            bool isEpes = policyIndicator?.Count > 0;
             level = isEpes ? CadesLevel.CadesEpes : level;
 
             if(signerInfo.UnsignedAttributes == null)
@@ -238,7 +237,7 @@ namespace CryptoProvider.CryptoAPI.Common
             }
 
             var timestampValues = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
-            bool isT = isAllow && timestampValues != null && timestampValues.Count > 0;
+            bool isT = timestampValues != null && timestampValues.Count > 0;
             level = isT ? CadesLevel.CadesT : level;
 
             var certificatesRefs = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertificateRefs);
@@ -257,18 +256,18 @@ namespace CryptoProvider.CryptoAPI.Common
 
             // When both escape and refs-only timestamps are present, XLT2 is reported because it
             // is assigned last.
-            bool isXLT1 = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsEscTimeStamp)?.Count > 0;
-            var joinedXLMask = isXLBaseCondition & isXLT1;
-            level = joinedXLMask ? CadesLevel.CadesXLT1 : level;
+            bool hasEscTimeStamp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsEscTimeStamp)?.Count > 0;
+            var isXLT1 = isXLBaseCondition & hasEscTimeStamp;
+            level = isXLT1 ? CadesLevel.CadesXLT1 : level;
 
-            bool isXLT2 = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertCrlTimestamp)?.Count > 0;
-            var joinedXLMask2 = isXLBaseCondition & isXLT2;
-            level = joinedXLMask2 ? CadesLevel.CadesXLT2 : level;
+            bool hasCertCrlTimestamp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertCrlTimestamp)?.Count > 0;
+            var isXLT2 = isXLBaseCondition & hasCertCrlTimestamp;
+            level = isXLT2 ? CadesLevel.CadesXLT2 : level;
 
             bool isA = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsArchiveTimestamp)?.Count > 0;
             // Archive level is reached only on top of XLT1 or XLT2; an archive timestamp alone
             // does not raise the level.
-            level = (joinedXLMask | joinedXLMask2) && isA ? CadesLevel.CadesA : level;
+            level = (isXLT1 | isXLT2) && isA ? CadesLevel.CadesA : level;
 
             return level;
         }

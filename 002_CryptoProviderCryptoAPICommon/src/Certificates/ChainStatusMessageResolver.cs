@@ -22,7 +22,7 @@ namespace CryptoProvider.CryptoAPI.Common.Certificates
             };
 
         /// <summary>
-        /// Convert X509ChainStatus to the first human read error message or null.
+        /// Convert X509ChainStatus to the first human read error message or an empty string.
         /// </summary>
         /// <param name="status">X509 chain status</param>
         /// <param name="message">First error message or empty string</param>

@@ -15,22 +15,22 @@ namespace CryptoProvider.CryptoAPI.Common.Certificates
         {
             // A root present in both stores is added twice here; the hash set below may not remove
             // it.
-            var store = new X509Certificate2Collection();
+            var rootCertificates = new X509Certificate2Collection();
 
             using (var rootStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 rootStore.Open(OpenFlags.ReadOnly);
-                store.AddRange(rootStore.Certificates);
+                rootCertificates.AddRange(rootStore.Certificates);
             }
 
             using (var rootStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
             {
                 rootStore.Open(OpenFlags.ReadOnly);
-                store.AddRange(rootStore.Certificates);
+                rootCertificates.AddRange(rootStore.Certificates);
             }
 
             var trustedRoots = new HashSet<TrustAnchor>();
-            foreach (var certificate in store)
+            foreach (var certificate in rootCertificates)
             {
                 // The raw encoding is reparsed into a certificate object the trust anchor accepts.
                 var cert = new Org.BouncyCastle.X509.X509Certificate(certificate.RawData);

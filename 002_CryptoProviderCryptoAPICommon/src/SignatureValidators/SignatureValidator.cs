@@ -14,10 +14,8 @@ namespace CryptoProvider.CryptoAPI.Common.SignatureValidators
 
         protected SignatureValidator(byte[] signatureData, byte[] documentData)
         {
-            SignedCms cms = new SignedCms(new ContentInfo(documentData), true);
-            cms.Decode(signatureData);
-
-            Cms = cms;
+            Cms = new SignedCms(new ContentInfo(documentData), true);
+            Cms.Decode(signatureData);
         }
 
         public abstract void ValidateSignature();
