@@ -32,8 +32,8 @@ namespace PdfGraphicLayers
 
             foreach (var rule in rules)
             {
-                var groupOverlays = GetOverlays(rule, document, version, fileProvider, attributeFormatParser, repository, searchService, dialogService, clientInfo);
-                foreach (var overlay in groupOverlays)
+                var ruleOverlays = GetOverlays(rule, document, version, fileProvider, attributeFormatParser, repository, searchService, dialogService, clientInfo);
+                foreach (var overlay in ruleOverlays)
                 {
                     docSpec.Overlays.Add(overlay);                    
                 }

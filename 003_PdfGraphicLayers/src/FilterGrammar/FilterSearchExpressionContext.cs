@@ -26,7 +26,7 @@ namespace PdfGraphicLayers.FilterGrammar
             _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
         }
 
-        public override Ascon.Pilot.Theme.Controls.SearchBox.Grammar.ISearchExpressionFactory SearchExpressionFactory => new FilterSearchExpressionFactory();
+        public override ISearchExpressionFactory SearchExpressionFactory => new FilterSearchExpressionFactory();
         public override ISearchExpressionContext InvariantCultureContext => new InvariantCultureFilterSearchExpressionContext(_repository, _attributeFormatParser, _dialogService);
 
         public override IEnumerable<IPresetItem> GetPresetItems(IToken target)
@@ -147,7 +147,7 @@ namespace PdfGraphicLayers.FilterGrammar
             var sortedPersons = activePersons.ToList();
             sortedPersons.AddRange(deletedPersons);
 
-            var personsWithUniqueNames = GetObjectsWithUniqueNames(sortedPersons.Select(x => x),
+            var personsWithUniqueNames = GetObjectsWithUniqueNames(sortedPersons,
                                                                    getDisplayName: x => x.DisplayName,
                                                                    getUniqueId: x => x.Login);
 
@@ -225,21 +225,21 @@ namespace PdfGraphicLayers.FilterGrammar
 
         private List<PresetItem> GetUserStatesWithUniqueDisplayNames(UserStateAttributeValueToken target)
         {
-            var allstates = _repository.GetUserStates().Select(x => new UserStateSearchItem(x)).ToList();
+            var allStates = _repository.GetUserStates().Select(x => new UserStateSearchItem(x)).ToList();
 
             var validList = GetValidUserStatesList(target);
-            var allwithkeys = GetObjectsWithUniqueNames(allstates, x => x.State.Title, x => x.State.Name);
+            var allWithKeys = GetObjectsWithUniqueNames(allStates, x => x.State.Title, x => x.State.Name);
 
             // States whose unique key came out empty are not offered.
-            var filtered = allwithkeys.Where(x => !string.IsNullOrEmpty(x.Key));
+            var filtered = allWithKeys.Where(x => !string.IsNullOrEmpty(x.Key));
             var mapped = filtered.Select(x =>
             {
                 // A state is selectable only if some type's attribute state machine includes it
                 // (names compared case-insensitively); others are still listed but marked not
                 // valid.
-                var isvalid = validList.FirstOrDefault(ss => ss.State.Name.Equals(x.Value.State.Name, StringComparison.OrdinalIgnoreCase));
-                var isValid = isvalid != null;
-                return new PresetItem(x.Value.State.Id.ToString(), x.Key, null, x.Value.State.IsDeleted ? Strings.DeletedState : null, isValid, x.Value.State.IsDeleted) { Tooltip = isvalid?.Tooltip };
+                var validState = validList.FirstOrDefault(ss => ss.State.Name.Equals(x.Value.State.Name, StringComparison.OrdinalIgnoreCase));
+                var isValid = validState != null;
+                return new PresetItem(x.Value.State.Id.ToString(), x.Key, null, x.Value.State.IsDeleted ? Strings.DeletedState : null, isValid, x.Value.State.IsDeleted) { Tooltip = validState?.Tooltip };
             });
             return mapped.ToList();
         }
@@ -345,7 +345,7 @@ namespace PdfGraphicLayers.FilterGrammar
                     {
                         // The key joins name, title and type group, so same-named attributes merge
                         // across types only when all three match.
-                        var uniqueNameAttrKeyKey = attribute.Name + "\\" + attribute.Title + "\\" + AttrTypeToString(attribute.Type);
+                        var uniqueNameAttrKey = attribute.Name + "\\" + attribute.Title + "\\" + AttrTypeToString(attribute.Type);
                         var displayTypeTitle = AttrTypeToString(attribute.Type);
                         // With exactly one type the tooltip is omitted; otherwise it starts with
                         // the first type's title and later matching types append theirs.
@@ -357,7 +357,7 @@ namespace PdfGraphicLayers.FilterGrammar
                         };
                         // Add throws if one type has two attributes with the same name, title and
                         // type group.
-                        presetItemsForThisType.Add(uniqueNameAttrKeyKey, presetEntry);
+                        presetItemsForThisType.Add(uniqueNameAttrKey, presetEntry);
                     }
 
                     return presetItemsForThisType;

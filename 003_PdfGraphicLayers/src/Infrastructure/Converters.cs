@@ -38,8 +38,7 @@ namespace PdfGraphicLayers.Infrastructure
                 // ColorConverter throws on non-hex digits, and the catch below turns that into
                 // InvalidBrush.
                 var color = (Color)ColorConverter.ConvertFromString(s);
-                var brush = new SolidColorBrush(color);
-                return brush;
+                return new SolidColorBrush(color);
             }
             catch
             {
@@ -63,7 +62,7 @@ namespace PdfGraphicLayers.Infrastructure
         /// <summary>Ограничение декодирования по высоте (пиксели). 0 = не ограничивать.</summary>
         public int DecodePixelHeight { get; set; } = 120;
 
-        public object Convert(object value, System.Type targetType, object parameter, CultureInfo cultureInfo)
+        public object Convert(object value, Type targetType, object parameter, CultureInfo cultureInfo)
         {
             var b64 = value as string;
 
@@ -109,9 +108,8 @@ namespace PdfGraphicLayers.Infrastructure
     {
         protected override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is RuleDataSource)
+            if (value is RuleDataSource dataSource)
             {
-                var dataSource = (RuleDataSource)value;
                 if (dataSource == RuleDataSource.document)
                 {
                     return Visibility.Visible;
@@ -128,9 +126,8 @@ namespace PdfGraphicLayers.Infrastructure
     {
         protected override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is RuleDataSource)
+            if (value is RuleDataSource dataSource)
             {
-                var dataSource = (RuleDataSource)value;
                 if (dataSource == RuleDataSource.signature)
                 {
                     return Visibility.Visible;

@@ -47,10 +47,9 @@ namespace PdfGraphicLayers.Models
         {
             get
             {
-                object v;
                 // Falls back to "M" when the key is absent or null. Any other stored object is
                 // shown through ToString.
-                if (Options != null && Options.TryGetValue("ecLevel", out v) && v != null) return v.ToString() ?? "M";
+                if (Options != null && Options.TryGetValue("ecLevel", out var v) && v != null) return v.ToString() ?? "M";
                 return "M";
             }
             // This writes into the existing dictionary, so no "Options" change is raised, only
@@ -61,14 +60,12 @@ namespace PdfGraphicLayers.Models
         [JsonIgnore] public bool ShowText
         {
             get {
-                object v;
-                if (Options != null && Options.TryGetValue("showText", out v) && v != null)
+                if (Options != null && Options.TryGetValue("showText", out var v) && v != null)
                 {
                     // A stored value may be a boxed bool or text such as "false"; the text is
                     // parsed with bool.TryParse.
-                    if (v is bool) return (bool)v;
-                    bool b;
-                    if (bool.TryParse(v.ToString(), out b)) return b;
+                    if (v is bool stored) return stored;
+                    if (bool.TryParse(v.ToString(), out var b)) return b;
                 }
                 // A missing value, null or unparseable text counts as true.
                 return true;

@@ -14,10 +14,10 @@ namespace PdfGraphicLayers.Models
             }
             // With wrapAfter 3, index 7 gives 1 step into the row after 2 wraps; zero or negative
             // wrapAfter means stamps never wrap and move by step alone.
-            var periods = wrapAfter > 0 ? index % wrapAfter : index;
+            var steps = wrapAfter > 0 ? index % wrapAfter : index;
             var wraps = wrapAfter > 0 ? index / wrapAfter : 0;
-            return (periods * SpecArrays.Get2(step, 0, 0.0) + wraps * SpecArrays.Get2(wrapStep, 0, 0.0),
-                    periods * SpecArrays.Get2(step, 1, 0.0) + wraps * SpecArrays.Get2(wrapStep, 1, 0.0));
+            return (steps * SpecArrays.Get2(step, 0, 0.0) + wraps * SpecArrays.Get2(wrapStep, 0, 0.0),
+                    steps * SpecArrays.Get2(step, 1, 0.0) + wraps * SpecArrays.Get2(wrapStep, 1, 0.0));
         }
 
         public static StepDirection DirectionOf(double[] step)
